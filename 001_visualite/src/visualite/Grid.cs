@@ -1,0 +1,156 @@
+using System;
+using System.Drawing;
+using Ixrodor.Gfx;
+
+namespace Ixrodor.Visualite
+{
+	public class GridBitmap : DisposableImpl
+	{
+		internal readonly Canvas[] Cells;
+		internal readonly Size CellSize;
+		private readonly GridBitmapCache Cache;
+
+		public readonly int Width;
+		public readonly int Height;
+
+		public static int CalcCount(int total, int divider)
+		{
+			return (total + divider - 1)/divider;
+		}
+		public static int AlignSize(int total, int alignment)
+		{
+			return CalcCount(total, alignment)*alignment;
+		}
+
+		public GridBitmap(int width, int height, Canvas[] cells, GridBitmapCache cache)
+		{
+			if(cells == null || cells.Length == 0) throw new ArgumentException();
+			
+			this.Cache = cache;
+
+			this.Width = width;
+			this.Height = height;
+
+			this.Cells = cells;
+			this.CellSize = cells[0].Size;
+		}
+		protected override void DisposeImpl()
+		{
+			if(this.Cache == null)
+			{
+				foreach(Canvas cell in this.Cells) cell.Dispose();
+			}
+			else
+			{
+				foreach(Canvas cell in this.Cells) this.Cache.ReturnBitmap(cell);
+			}
+		}
+
+		public Size Size{ get{ return new Size(this.Width, this.Height); } }
+
+		public int CellWidth{ get{ return this.CellSize.Width; } }
+		public int CellHeight{ get{ return this.CellSize.Height; } }
+
+		public int CellCountX{ get{ return GridBitmap.CalcCount(this.Width, this.CellSize.Width); } }
+		public int CellCountY{ get{ return GridBitmap.CalcCount(this.Height, this.CellSize.Height); } }
+
+		public void Draw(Action<Context> action)
+		{
+			if(this.Width == 0 || this.Height == 0) return;
+
+			Canvas bitmap = this.Cache.GetBufferBitmap(this.Width, this.Height);
+			lock(bitmap)
+			{
+				int bufferUnitCountX = GridBitmap.CalcCount(bitmap.Width, this.CellWidth);
+				int bufferUnitCountY = GridBitmap.CalcCount(bitmap.Height, this.CellHeight);
+				int bufferUnitWidth = GridBitmap.AlignSize(bitmap.Width, this.CellWidth);
+				int bufferUnitHeight = GridBitmap.AlignSize(bitmap.Height, this.CellHeight);
+				
+				for(int ry = this.Height, iy = 0; ry > 0; iy++, ry -= bufferUnitHeight)
+				{
+					for(int rx = this.Width, ix = 0; rx > 0; ix++, rx -= bufferUnitWidth)
+					{
+						using(Surface sf = bitmap.CreateSurface())
+						using(Context g = sf.BeginDraw())
+						{
+							int clipleft = ix * bufferUnitWidth;
+							int cliptop = iy * bufferUnitHeight;
+							g.SetOrigin(-clipleft, -cliptop);
+							action(g);
+						}
+
+						this.ImportImage(bitmap, ix * bufferUnitCountX, iy * bufferUnitCountY);
+					}
+				}
+			}
+		}
+
+		private void ImportImage(Canvas bitmap, int ix0, int iy0)
+		{
+			int ixcount = this.CellCountX;
+			int iycount = this.CellCountY;
+			int ixmax = Math.Min(ixcount - ix0, GridBitmap.CalcCount(bitmap.Width, this.CellWidth));
+			int iymax = Math.Min(iycount - iy0, GridBitmap.CalcCount(bitmap.Height, this.CellHeight));
+
+			Size cellsize = new Size(this.CellWidth, this.CellHeight);
+			Rectangle clipping = new Rectangle(Point.Empty, cellsize);
+
+			for(int iy = iy0; iy < iy0 + iymax; iy++)
+			{
+				for(int ix = ix0; ix < ix0 +ixmax; ix++)
+				{
+					Rectangle cellDest = new Rectangle();
+					cellDest.X = (ix - ix0) * this.CellWidth;
+					cellDest.Y = (iy - iy0) * this.CellHeight;
+					cellDest.Size = cellsize;
+
+					Canvas cell = this.Cells[iy * ixcount + ix];
+					using(Surface cellsurface = cell.CreateSurface())
+					{
+						Texture tex = cellsurface.CreateTexture(bitmap);
+						using(Context g = cellsurface.BeginDraw())
+						{
+							g.Clear();
+							g.DrawTexture(tex, clipping, cellDest, 1.0f);
+						}
+					}
+				}
+			}
+		}
+	}
+
+	// ---------------------------------------------------------------
+
+	public static partial class GraphicsExtensions
+	{
+		public static void DrawImage(this Graphics g, GridBitmap self, Rectangle dst, int srcX, int srcY, int srcW, int srcH, GraphicsUnit unit, System.Drawing.Imaging.ImageAttributes ia)
+		{
+			System.Drawing.Drawing2D.GraphicsState state = g.Save();
+			g.ScaleTransform((float)dst.Width / srcW, (float)dst.Height / srcH);
+			g.TranslateTransform(-dst.X, -dst.Y);
+
+			g.DrawImage(self, ia);
+			g.Restore(state);
+		}
+
+		public static void DrawImage(this Graphics g, GridBitmap self, Rectangle dst, int srcX, int srcY, int srcW, int srcH, GraphicsUnit unit)
+		{
+			g.DrawImage(self, dst, srcX, srcY, srcW, srcH, unit, null);
+		}
+		public static void DrawImage(this Graphics g, GridBitmap self, Rectangle dst, Rectangle src)
+		{
+			g.DrawImage(self, dst, src, null);
+		}
+		public static void DrawImage(this Graphics g, GridBitmap self, Rectangle dst, Rectangle src, System.Drawing.Imaging.ImageAttributes ia)
+		{
+			g.DrawImage(self, dst, src.X, src.Y, src.Width, src.Height, GraphicsUnit.Pixel, ia);
+		}
+		public static void DrawImage(this Graphics g, GridBitmap self, int dstX, int dstY, System.Drawing.Imaging.ImageAttributes ia)
+		{
+			System.Drawing.Drawing2D.GraphicsState state = g.Save();
+			g.TranslateTransform(-dstX, -dstY);
+			g.DrawImage(self, ia);
+			g.Restore(state);
+		}
+	}
+}

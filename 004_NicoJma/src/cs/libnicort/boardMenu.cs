@@ -1,0 +1,6 @@
+using System;
+
+namespace Ixrodor {
+	public delegate void BoardMenuHandler(BoardInfo[] menu, Exception exception);
+
+}

@@ -1,0 +1,10 @@
+namespace Ixrodor {
+	public delegate void ServiceEventHandler(Service service);
+
+	public interface PostingContext {
+
+		void Reset();
+
+	}
+
+}

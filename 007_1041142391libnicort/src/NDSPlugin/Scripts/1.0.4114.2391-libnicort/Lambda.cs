@@ -1,0 +1,7 @@
+namespace Ixrodor
+{
+	/// <summary>
+	/// ラムダ式デリゲート
+	/// </summary>
+	public delegate void Lambda();
+}
