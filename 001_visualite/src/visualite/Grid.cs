@@ -123,6 +123,19 @@ namespace Ixrodor.Visualite
 
 	public static partial class GraphicsExtensions
 	{
+		public static void DrawImage(this Graphics g, GridBitmap self, System.Drawing.Imaging.ImageAttributes ia)
+		{
+			for(int iy = 0; iy < self.CellCountY; iy++)
+			{
+				for(int ix = 0; ix < self.CellCountX; ix++)
+				{
+					Image cell = (Image)self.Cells[iy * self.CellCountX + ix].NativeObject;
+					Rectangle dst = new Rectangle(ix * self.CellWidth, iy * self.CellHeight, self.CellWidth, self.CellHeight);
+					g.DrawImage(cell, dst, 0, 0, self.CellWidth, self.CellHeight, GraphicsUnit.Pixel, ia);
+				}
+			}
+		}
+
 		public static void DrawImage(this Graphics g, GridBitmap self, Rectangle dst, int srcX, int srcY, int srcW, int srcH, GraphicsUnit unit, System.Drawing.Imaging.ImageAttributes ia)
 		{
 			System.Drawing.Drawing2D.GraphicsState state = g.Save();

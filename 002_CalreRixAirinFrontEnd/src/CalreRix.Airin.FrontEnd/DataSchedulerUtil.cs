@@ -2,7 +2,6 @@ namespace Ixrodor {
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using Threading;
 
     internal struct CommentCache {
         public readonly ArticleKey ArticleKey;

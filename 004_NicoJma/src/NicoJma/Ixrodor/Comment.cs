@@ -33,7 +33,7 @@ namespace Ixrodor
 		{
 			if (object.ReferenceEquals(obj1, null) && object.ReferenceEquals(obj2, null)) return true;
 			if (object.ReferenceEquals(obj1, null) || object.ReferenceEquals(obj2, null)) return false;
-			return obj1.Number == obj2.Number && (obj1.Type & CommentType.Basic) == (obj2.Type & CommentType.Basic) && Utility.AreEqual(obj1.Body, obj2.Body) && Utility.AreEqual(obj1.Data, obj2.Data);
+			return obj1.Number == obj2.Number && (obj1.Type & CommentType.ESSENTIAL_MASK) == (obj2.Type & CommentType.ESSENTIAL_MASK) && Utility.AreEqual(obj1.Body, obj2.Body) && Utility.AreEqual(obj1.Data, obj2.Data);
 		}
 		public static bool operator !=(Comment obj1, Comment obj2)
 		{

@@ -4,8 +4,6 @@ using DiFramework;
 
 namespace Ixrodor
 {
-	public delegate void SnapshotHandler<T>(T result, Exception error) where T : Snapshot;
-	public delegate void BoardMenuHandler(BoardInfo[] menu, Exception error);
 
 	[Injection]
 	public abstract class Provider : SnapshotContainer<ProviderSnapshot>

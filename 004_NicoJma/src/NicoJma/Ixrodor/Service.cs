@@ -6,9 +6,6 @@ using System.IO;
 
 namespace Ixrodor
 {
-	public delegate void ArticleMenuHandler(ArticleMenu result, Exception error);
-	public delegate void ArticleMenuHandlerRaw(ArticleInfo[] result, DateTime? serverTime, Exception error);
-	public delegate void CommentArchiveHandler<T>(ArticleArchiveSource source, T state, CommentArchive result, Exception error);
 
 	[Injection]
 	public abstract class Service

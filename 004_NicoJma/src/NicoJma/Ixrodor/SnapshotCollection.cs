@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace Ixrodor
 {
-	public delegate void SnapshotEventHandler<T>(SnapshotContainer<T> container, T result) where T : Snapshot;
 
 	public class SnapshotCollection<T> where T : Snapshot
 	{

@@ -37,6 +37,13 @@ namespace Ixrodor.Gfx
         public abstract Brush CreateBrush(float a, float r, float g, float b);
         public abstract Texture CreateTexture(Canvas original);
         public abstract Texture CreateTexture(Bitmap original);
+        public Texture CreateTexture(int width, int height)
+        {
+            using (var blank = new Bitmap(width, height))
+            {
+                return CreateTexture(blank);
+            }
+        }
 
         SurfaceToolkit toolkit;
         public SurfaceToolkit Toolkit
