@@ -108,7 +108,7 @@ namespace Ixrodor
 				{
 					board.ProcessMenu(result);
 				}
-				handler.Invoke(new ArticleMenu(t0, t1, srv, result), error);
+				handler.Invoke(result != null ? new ArticleMenu(t0, t1, srv, result) : null, error);
 			});
 		}
 		public ArticleMenu CreateArticleMenu(BoardDesc desc)
