@@ -156,7 +156,7 @@ namespace Ixrodor
 						if (node.Value.Time + duration > now)
 						{
 							// 期限内
-							if (list.Count < maxsize)
+							if (list.Count <= maxsize)
 							{
 								wait = (node.Value.Time + duration) - now;
 								break; // 寝る
@@ -261,10 +261,6 @@ namespace Ixrodor
 						list.Remove(node);
 					}
 				}
-				else
-				{
-					signal.Set();
-				}
 				CacheEntry entry = new CacheEntry(value, time);
 				if (list.Count == 0)
 				{
@@ -293,7 +289,7 @@ namespace Ixrodor
 					}
 				}
 				dict[value] = node;
-				if (list.Count > maxsize)
+				if (!fFind || list.Count > maxsize)
 				{
 					signal.Set();
 				}
