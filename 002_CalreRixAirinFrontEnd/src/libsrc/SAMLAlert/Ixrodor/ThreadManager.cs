@@ -1,23 +1,260 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
 
 namespace Ixrodor.Providers
 {
+    // 監視中のスレッドを Duration ごとに読み、新着コメントを OnReceiveComment で知らせる
     public class ThreadManager : DisposableImpl
     {
         public event ArticleEventHandler OnJoinArticle;
         public event ArticleEventHandler OnExitArticle;
         public event CommentHandler<Article> OnReceiveComment;
-        public static ThreadManager CreateForArticle(Board board) { throw new NotImplementedException(); }
-        public static ThreadManager CreateForBoard(Board board) { throw new NotImplementedException(); }
-        public static ThreadManager CreateForArticleSeries(Board board, string articleTitle) { throw new NotImplementedException(); }
-        public static ThreadManager CreateForFilteredArticles(Board board, string filterExpression) { throw new NotImplementedException(); }
+
+        readonly Board board;
+        readonly Func<ArticleInfo, bool> match;
+        readonly Dictionary<ArticleKey, Watch> monitored = new Dictionary<ArticleKey, Watch>();
+        readonly Worker worker;
+        Article pinned;
+        bool started;
+        int perf_rounds, perf_comments;
+
+        sealed class Watch
+        {
+            public readonly Article Article;
+            public readonly ArticleReader Reader;
+
+            public Watch(Article article)
+            {
+                this.Article = article;
+                this.Reader = article.CreateReader();
+            }
+        }
+
+        sealed class Worker : Maintainer
+        {
+            readonly ThreadManager owner;
+
+            public Worker(ThreadManager owner)
+            {
+                this.owner = owner;
+            }
+
+            protected override TimeSpan? Maintain()
+            {
+                return owner.Round();
+            }
+
+            protected override void ShutdownProcessing()
+            {
+                owner.CloseReaders();
+            }
+        }
+
+        // match == null: 掲示板の一覧を見ない (Start に渡されたスレッドだけ)
+        ThreadManager(Board board, Func<ArticleInfo, bool> match)
+        {
+            this.board = board;
+            this.match = match;
+            this.Duration = board.Service.MinimumReadInterval;
+            this.worker = new Worker(this);
+        }
+
+        public static ThreadManager CreateForArticle(Board board)
+        {
+            return new ThreadManager(board, null);
+        }
+
+        public static ThreadManager CreateForBoard(Board board)
+        {
+            return new ThreadManager(board, info => true);
+        }
+
+        public static ThreadManager CreateForArticleSeries(Board board, string articleTitle)
+        {
+            return new ThreadManager(board, info => info.Title != null && info.Title.Contains(articleTitle));
+        }
+
+        public static ThreadManager CreateForFilteredArticles(Board board, string filterExpression)
+        {
+            var regex = new Regex(filterExpression);
+            return new ThreadManager(board, info => info.Title != null && regex.IsMatch(info.Title));
+        }
+
+        // 次の巡回から有効
         public TimeSpan Duration { get; set; }
-        public void Start(Article article) { }
-        public bool Retrieve(ArticleKey[] keys) { return false; }
-        public bool IsMonitoring(ArticleKey key) { return false; }
-        public Article[] GetMonitoringArticles() { return null; }
-        public void ReportStatus(Dictionary<string, string> dict) { }
-        protected override void DisposeImpl() { }
+
+        public void Start(Article article)
+        {
+            if (article != null)
+            {
+                pinned = article;
+                Join(article);
+            }
+
+            lock (worker)
+            {
+                if (!started)
+                {
+                    started = true;
+                    worker.Start();
+                }
+            }
+            worker.RequestMaintaining();
+        }
+
+        TimeSpan? Round()
+        {
+            if (match != null)
+            {
+                try
+                {
+                    UpdateMenu();
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e);
+                }
+            }
+
+            foreach (var watch in GetWatches())
+            {
+                Read(watch);
+            }
+            Interlocked.Increment(ref perf_rounds);
+            return Duration;
+        }
+
+        void UpdateMenu()
+        {
+            var snapshot = board.CreateSnapshot();
+            if (snapshot.ArticleCollection == null) return;
+
+            var wanted = snapshot.ArticleCollection.Where(match).ToDictionary(info => info.Key);
+            foreach (var watch in GetWatches())
+            {
+                if (watch.Article != pinned && !wanted.ContainsKey(watch.Article.Key)) Exit(watch.Article);
+            }
+            foreach (var info in wanted.Values)
+            {
+                if (!IsMonitoring(info.Key)) Join(info.GetArticle());
+            }
+        }
+
+        void Join(Article article)
+        {
+            lock (monitored)
+            {
+                if (article.IsTerminated || monitored.ContainsKey(article.Key)) return;
+                monitored[article.Key] = new Watch(article);
+            }
+            if (OnJoinArticle != null) OnJoinArticle(article);
+        }
+
+        void Exit(Article article)
+        {
+            Watch watch;
+            lock (monitored)
+            {
+                if (!monitored.TryGetValue(article.Key, out watch)) return;
+                monitored.Remove(article.Key);
+            }
+            lock (watch)
+            {
+                watch.Reader.Dispose();
+            }
+            if (OnExitArticle != null) OnExitArticle(article);
+        }
+
+        void CloseReaders()
+        {
+            foreach (var watch in GetWatches())
+            {
+                lock (watch)
+                {
+                    watch.Reader.Dispose();
+                }
+            }
+        }
+
+        // 読んだコメントをすべて知らせてから、終わったスレッドを外す
+        void Read(Watch watch)
+        {
+            lock (watch)
+            {
+                if (!watch.Reader.Disposed && !watch.Article.IsTerminated)
+                {
+                    try
+                    {
+                        foreach (var comment in watch.Reader.GetNewComments())
+                        {
+                            Interlocked.Increment(ref perf_comments);
+                            if (OnReceiveComment != null) OnReceiveComment(watch.Article, comment);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("[ThreadManager] {0}: {1}", watch.Article, e.Message);
+                    }
+                }
+            }
+            if (watch.Article.IsTerminated) Exit(watch.Article);
+        }
+
+        Watch[] GetWatches()
+        {
+            lock (monitored)
+            {
+                return monitored.Values.ToArray();
+            }
+        }
+
+        // 指定のスレッドを巡回を待たずに読む
+        public bool Retrieve(ArticleKey[] keys)
+        {
+            var watches = new List<Watch>();
+            lock (monitored)
+            {
+                foreach (var key in keys)
+                {
+                    Watch watch;
+                    if (!monitored.TryGetValue(key, out watch)) return (false);
+                    watches.Add(watch);
+                }
+            }
+            foreach (var watch in watches)
+            {
+                Read(watch);
+            }
+            return (true);
+        }
+
+        public bool IsMonitoring(ArticleKey key)
+        {
+            lock (monitored)
+            {
+                return monitored.ContainsKey(key);
+            }
+        }
+
+        public Article[] GetMonitoringArticles()
+        {
+            return GetWatches().Select(watch => watch.Article).ToArray();
+        }
+
+        public void ReportStatus(Dictionary<string, string> dict)
+        {
+            dict["2ch:monitoring"] = GetWatches().Length.ToString();
+            dict["2ch:interval"] = Duration.TotalSeconds.ToString();
+            dict["2ch:rounds"] = perf_rounds.ToString();
+            dict["2ch:comments"] = perf_comments.ToString();
+        }
+
+        protected override void DisposeImpl()
+        {
+            worker.ShutdownAsync();
+        }
     }
 }
