@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace Ixrodor.Providers
 {
-    // 監視中のスレッドを Duration ごとに読み、新着コメントを OnReceiveComment で知らせる
+    // Reads the new comments of the monitored articles every Duration and raises OnReceiveComment for each
     public class ThreadManager : DisposableImpl
     {
         public event ArticleEventHandler OnJoinArticle;
@@ -23,43 +23,27 @@ namespace Ixrodor.Providers
 
         sealed class Watch
         {
-            public readonly Article Article;
-            public readonly ArticleReader Reader;
-
-            public Watch(Article article)
-            {
-                this.Article = article;
-                this.Reader = article.CreateReader();
-            }
+            public Article Article;
+            public ArticleReader Reader;
         }
 
         sealed class Worker : Maintainer
         {
-            readonly ThreadManager owner;
-
-            public Worker(ThreadManager owner)
-            {
-                this.owner = owner;
-            }
+            public ThreadManager Owner;
 
             protected override TimeSpan? Maintain()
             {
-                return owner.Round();
-            }
-
-            protected override void ShutdownProcessing()
-            {
-                owner.CloseReaders();
+                return Owner.Round();
             }
         }
 
-        // match == null: 掲示板の一覧を見ない (Start に渡されたスレッドだけ)
+        // match == null: the board's menu is not read (only the article given to Start)
         ThreadManager(Board board, Func<ArticleInfo, bool> match)
         {
             this.board = board;
             this.match = match;
             this.Duration = board.Service.MinimumReadInterval;
-            this.worker = new Worker(this);
+            this.worker = new Worker { Owner = this };
         }
 
         public static ThreadManager CreateForArticle(Board board)
@@ -83,7 +67,7 @@ namespace Ixrodor.Providers
             return new ThreadManager(board, info => info.Title != null && regex.IsMatch(info.Title));
         }
 
-        // 次の巡回から有効
+        // a new value counts from the next round
         public TimeSpan Duration { get; set; }
 
         public void Start(Article article)
@@ -130,7 +114,7 @@ namespace Ixrodor.Providers
         void UpdateMenu()
         {
             var snapshot = board.CreateSnapshot();
-            if (snapshot.ArticleCollection == null) return;
+            if (snapshot.ArticleCollection == null || snapshot.ArticleCollection.Length == 0) return;
 
             var wanted = snapshot.ArticleCollection.Where(match).ToDictionary(info => info.Key);
             foreach (var watch in GetWatches())
@@ -148,7 +132,7 @@ namespace Ixrodor.Providers
             lock (monitored)
             {
                 if (article.IsTerminated || monitored.ContainsKey(article.Key)) return;
-                monitored[article.Key] = new Watch(article);
+                monitored[article.Key] = new Watch { Article = article, Reader = article.CreateReader() };
             }
             if (OnJoinArticle != null) OnJoinArticle(article);
         }
@@ -168,18 +152,7 @@ namespace Ixrodor.Providers
             if (OnExitArticle != null) OnExitArticle(article);
         }
 
-        void CloseReaders()
-        {
-            foreach (var watch in GetWatches())
-            {
-                lock (watch)
-                {
-                    watch.Reader.Dispose();
-                }
-            }
-        }
-
-        // 読んだコメントをすべて知らせてから、終わったスレッドを外す
+        // every comment read is raised before a terminated article is let go
         void Read(Watch watch)
         {
             lock (watch)
@@ -211,18 +184,14 @@ namespace Ixrodor.Providers
             }
         }
 
-        // 指定のスレッドを巡回を待たずに読む
+        // reads the given articles at once, out of turn
         public bool Retrieve(ArticleKey[] keys)
         {
-            var watches = new List<Watch>();
+            Watch[] watches;
             lock (monitored)
             {
-                foreach (var key in keys)
-                {
-                    Watch watch;
-                    if (!monitored.TryGetValue(key, out watch)) return (false);
-                    watches.Add(watch);
-                }
+                if (!keys.All(monitored.ContainsKey)) return (false);
+                watches = keys.Select(key => monitored[key]).ToArray();
             }
             foreach (var watch in watches)
             {
@@ -255,6 +224,13 @@ namespace Ixrodor.Providers
         protected override void DisposeImpl()
         {
             worker.ShutdownAsync();
+            foreach (var watch in GetWatches())
+            {
+                lock (watch)
+                {
+                    watch.Reader.Dispose();
+                }
+            }
         }
     }
 }
