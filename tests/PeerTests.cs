@@ -27,8 +27,13 @@ namespace Ixrodor.Tests
 
         static string Status(DataManager manager, string key)
         {
+            return StatusOf(manager, SubsystemType.PeerToPeerNetwork, key);
+        }
+
+        static string StatusOf(DataManager manager, SubsystemType type, string key)
+        {
             var dict = new Dictionary<string, string>();
-            manager.ReportStatus(dict, SubsystemType.PeerToPeerNetwork);
+            manager.ReportStatus(dict, type);
             return dict[key];
         }
 
@@ -45,6 +50,64 @@ namespace Ixrodor.Tests
         {
             from.RegisterNode(new IPEndPoint(IPAddress.Loopback, port), DateTime.Now);
             from.StartToCollaborate();
+        }
+
+        [Fact]
+        public void CommentsOfSubscribedArticlesReachThePeerOnceAndDirectivesAreObeyed()
+        {
+            var port = FreePort();
+            using (var host = Peer("news", port, Guid.NewGuid()))
+            using (var guest = Peer("news", -1, Guid.NewGuid()))
+            {
+                // the host monitors the whole board (two articles), the guest one article of it
+                var hostService = (MemoryService)host.Service;
+                var key1 = hostService.AddArticle(host.Board, "1", "one").Key;
+                var key2 = hostService.AddArticle(host.Board, "2", "two").Key;
+                var guestArticle = ((MemoryService)guest.Service).AddArticle(guest.Board, "1", "one").GetArticle();
+                host.PrepareFetchForBoard();
+                host.StartFetch(null);
+                guest.PrepareFetchForArticle(key1);
+                guest.StartFetch(guestArticle);
+                Connect(guest, port);
+                WaitUntil(() => Status(host, "p2p:subscribed") == "1" && Status(guest, "p2p:subscribed") == "2");
+
+                var received = new List<string>();
+                var others = 0;
+                guest.OnReceiveComment += (k, c) => { lock (received) received.Add(k.Name + ":" + c.Body[0] + ":" + c.Type.FromPeerNetwork()); };
+                guest.OnSupressComment += (k, c) => Interlocked.Increment(ref others);
+                guest.OnHitCache += (k, c) => Interlocked.Increment(ref others);
+                host.OnHitCache += (k, c) => Interlocked.Increment(ref others);
+                var hostBoost = new ManualResetEventSlim();
+                var guestBoost = new ManualResetEventSlim();
+                host.OnBoostDuration += (m, d) => hostBoost.Set();
+                guest.OnBoostDuration += (m, d) => guestBoost.Set();
+
+                // the host reads every 10 s: RETRIEVE makes it read at once
+                hostService.AddComment(key1, "hello");
+                hostService.AddComment(key2, "unsubscribed");
+                var toHost = guest.PeerManager.GetSessions().Single();
+                toHost.SendAsync("RETRIEVE", key1.ToString(), key2.ToString());
+                WaitUntil(() => { lock (received) return received.Count > 0; });
+
+                // a BOOST each way, after anything the comment could have caused
+                toHost.SendAsync("BOOST", "2.5");
+                Assert.True(hostBoost.Wait(5000));
+                Assert.Equal(TimeSpan.FromSeconds(2.5), host.ChannelManager.Duration);
+                host.PeerManager.GetSessions().Single().SendAsync("BOOST", "3");
+                Assert.True(guestBoost.Wait(5000));
+
+                Assert.Equal(new[] { "1:hello:True" }, received);
+                Assert.Equal(0, others);
+                Assert.Equal("0", StatusOf(host, SubsystemType.DataManager, "mgr:received(p2p)"));
+
+                host.ShutdownAsync();
+                guest.ShutdownAsync();
+                var waiter = new Thread(() => { host.WaitForShutdown(); guest.WaitForShutdown(); });
+                waiter.Start();
+                Assert.True(waiter.Join(5000));
+                Assert.Empty(host.PeerManager.GetSessions());
+                Assert.Equal("0", Status(guest, "p2p:sessions"));
+            }
         }
 
         [Fact]
