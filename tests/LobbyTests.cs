@@ -1,7 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Threading;
 using Ixrodor.Lobby;
 using Xunit;
 
@@ -13,7 +17,7 @@ namespace Ixrodor.Tests
         readonly IWebProxy savedProxy = WebRequest.DefaultWebProxy;
         readonly string savedDir = Environment.CurrentDirectory;
         readonly string dir = Path.Combine(Path.GetTempPath(), "lobby-" + Guid.NewGuid().ToString("N"));
-        readonly RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
+        static readonly RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
         readonly LobbyServer lobby;
 
         public LobbyTests()
@@ -61,6 +65,69 @@ namespace Ixrodor.Tests
             Assert.Null(NetUtility.GetGlobalAddress());
             Assert.Null(NetUtility.GetLatestApplicationVersion());
             Assert.Null(NetUtility.QueryOfficialServer("getip.php", true));
+        }
+
+        // A DataManager over its own MemoryService (same domain and board name), listening when port > 0.
+        static DataManager Peer(int port, Guid id)
+        {
+            var manager = new DataManager(new MemoryService().AddBoard("news"));
+            manager.PreparePeer(id, port);
+            manager.StartPeering();
+            return manager;
+        }
+
+        // The query files by command: the asker's line, then one line per answer.
+        static Dictionary<string, string[]> Queries()
+        {
+            return Directory.GetFiles("Queries").Select(f =>
+            {
+                try { return File.ReadAllLines(f); }
+                catch (IOException) { return new string[0]; }
+            }).Where(l => l.Length > 0).ToDictionary(l => l[0].Split('\t')[3]);
+        }
+
+        [Fact]
+        public void QueryIsAnsweredByThePeersHandlersAndDecrypted()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var askedId = Guid.NewGuid();
+            using (var asked = Peer(port, askedId))
+            using (var scheduler = new DataScheduler(asked))
+            using (var asker = Peer(-1, Guid.NewGuid()))
+            {
+                scheduler.SetIntervalModeToConstant(TimeSpan.FromSeconds(3));
+                DataManager.RegisterGlobalQueryHandler("TEST/ECHO", (m, q, c, a) => "global");
+                DataManager.RegisterGlobalQueryHandler("TEST/GLOBAL", (m, q, c, a) => "global " + c);
+                asked.RegisterQueryHandler("test/echo", (m, q, c, a) => (m == asked) + " " + string.Join(",", a));
+                asker.RegisterNode(new IPEndPoint(IPAddress.Loopback, port), DateTime.Now);
+                asker.StartToCollaborate();
+                for (var i = 0; i < 250 && asker.PeerManager.GetSessions().Length == 0; i++) Thread.Sleep(20);
+
+                foreach (var c in new[] { "NO/SUCH", NetworkQueries.ScheduleDelay, "TEST/GLOBAL" }) asker.BroadcastQuery(c);
+                asker.BroadcastQuery("TEST/ECHO", "a", "b");
+                var queries = Queries();
+                for (var i = 0; i < 250 && queries.Values.Count(l => l.Length == 2) < 3; i++, queries = Queries()) Thread.Sleep(20);
+
+                Assert.EndsWith("/news\t1\tTEST/ECHO\ta\tb", queries["TEST/ECHO"][0]);
+                var answer = queries["TEST/ECHO"][1].Split('\t');
+                Assert.Equal(new[] { askedId.ToString(), "True a,b" }, new[] { answer[2], answer[5] });
+                Assert.EndsWith("\t00:00:03/M", queries[NetworkQueries.ScheduleDelay][1]);
+                Assert.EndsWith("\tglobal TEST/GLOBAL", queries["TEST/GLOBAL"][1]);
+                Assert.Single(queries["NO/SUCH"]);
+            }
+        }
+
+        [Fact]
+        public void NoQueryWithoutPeers()
+        {
+            using (var alone = Peer(-1, Guid.NewGuid()))
+            {
+                alone.BroadcastQuery("TEST/ECHO");
+                Assert.Empty(Directory.GetFiles("Queries"));
+            }
         }
     }
 }
