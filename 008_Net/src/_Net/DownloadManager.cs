@@ -114,7 +114,7 @@ namespace Ixrodor
                 {
                     foreach (var task in queue)
                     {
-                        if (task.Owner != owner)
+                        if (task.Owner == owner)
                             task.CancelPending = true;
                     }
                 }
