@@ -75,7 +75,7 @@ namespace Ixrodor.Visualite
 						{
 							int clipleft = ix * bufferUnitWidth;
 							int cliptop = iy * bufferUnitHeight;
-							g.SetOrigin(-clipleft, -cliptop);
+							g.SetOrigin(clipleft, cliptop);
 							action(g);
 						}
 
@@ -111,7 +111,7 @@ namespace Ixrodor.Visualite
 						using(Context g = cellsurface.BeginDraw())
 						{
 							g.Clear();
-							g.DrawTexture(tex, clipping, cellDest, 1.0f);
+							g.DrawTexture(tex, cellDest, clipping, 1.0f);
 						}
 					}
 				}
@@ -139,8 +139,8 @@ namespace Ixrodor.Visualite
 		public static void DrawImage(this Graphics g, GridBitmap self, Rectangle dst, int srcX, int srcY, int srcW, int srcH, GraphicsUnit unit, System.Drawing.Imaging.ImageAttributes ia)
 		{
 			System.Drawing.Drawing2D.GraphicsState state = g.Save();
+			g.TranslateTransform(dst.X, dst.Y);
 			g.ScaleTransform((float)dst.Width / srcW, (float)dst.Height / srcH);
-			g.TranslateTransform(-dst.X, -dst.Y);
 
 			g.DrawImage(self, ia);
 			g.Restore(state);
@@ -161,7 +161,7 @@ namespace Ixrodor.Visualite
 		public static void DrawImage(this Graphics g, GridBitmap self, int dstX, int dstY, System.Drawing.Imaging.ImageAttributes ia)
 		{
 			System.Drawing.Drawing2D.GraphicsState state = g.Save();
-			g.TranslateTransform(-dstX, -dstY);
+			g.TranslateTransform(dstX, dstY);
 			g.DrawImage(self, ia);
 			g.Restore(state);
 		}
