@@ -41,8 +41,7 @@ namespace Ixrodor.Tests
 
         static void Until(Func<bool> done)
         {
-            for (var i = 0; i < 250 && !done(); i++) Thread.Sleep(20);
-            Assert.True(done());
+            Assert.True(UtilityTests.Until(done));
         }
 
         void Until(params string[] entries) { Until(() => entries.All(Logged().Contains)); }

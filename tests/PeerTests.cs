@@ -12,17 +12,12 @@ namespace Ixrodor.Tests
     {
         static int FreePort()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            return LocalHttp.FreePort();
         }
 
         static void WaitUntil(Func<bool> condition)
         {
-            for (var i = 0; i < 250 && !condition(); i++) Thread.Sleep(20);
-            Assert.True(condition());
+            Assert.True(UtilityTests.Until(condition));
         }
 
         static string Status(DataManager manager, string key)
