@@ -106,6 +106,41 @@ namespace Ixrodor.Tests
         }
 
         [Fact]
+        public void CommentOfAnArticleNotMonitoredIsSuppressed_ScheduledOnlyWhenAllAre()
+        {
+            var port = FreePort();
+            using (var host = Peer("news", port, Guid.NewGuid()))
+            using (var guest = Peer("news", -1, Guid.NewGuid()))
+            using (var sched = new DataScheduler(host))
+            {
+                var service = (MemoryService)host.Service;
+                var watched = service.AddArticle(host.Board, "1", "one");
+                var other = service.AddArticle(host.Board, "2", "two").Key;
+                host.PrepareFetchForArticle(watched.Key);
+                host.StartFetch(watched.GetArticle());
+                var suppressed = new List<int>();
+                var scheduled = new List<int>();
+                host.OnSupressComment += (k, c) => { lock (suppressed) suppressed.Add(c.Number); };
+                sched.OnSchedule += m => { lock (scheduled) scheduled.Add(m.Number); };
+                sched.SetIntervalModeToConstant(TimeSpan.Zero);
+                sched.Start();
+                Connect(guest, port);
+                WaitUntil(() => guest.PeerManager.GetSessions().Length == 1);
+
+                // a peer may send a comment that was not subscribed to
+                Action<int> send = n => guest.PeerManager.GetSessions().Single().SendAsync("COMMENT", other.ToString(), n.ToString(),
+                    DateTime.UtcNow.Ticks.ToString(), "1", "3", "off " + n, "name", "sage", DateTime.UtcNow.ToString("o"));
+                send(1);
+                WaitUntil(() => { lock (suppressed) return suppressed.Count == 1; });
+                sched.ScheduleAllComments = true;
+                send(2);
+                WaitUntil(() => { lock (scheduled) return scheduled.Count == 1; });
+                Assert.Equal(new[] { 2 }, scheduled);
+                Assert.Equal(new[] { 1, 2 }, suppressed);
+            }
+        }
+
+        [Fact]
         public void PeerOfAnotherBoardOrOfOurIdGetsNoSession()
         {
             var port = FreePort();
