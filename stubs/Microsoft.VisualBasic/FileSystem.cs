@@ -30,10 +30,11 @@ namespace Microsoft.VisualBasic.FileIO
 			Directory.CreateDirectory(Path.Combine(trash, "files"));
 			Directory.CreateDirectory(Path.Combine(trash, "info"));
 
-			var name = Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar));
+			var folder = Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar));
+			var name = folder;
 			for (var i = 2; File.Exists(Path.Combine(trash, "info", name + ".trashinfo")); i++)
 			{
-				name = Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar)) + "." + i;
+				name = folder + "." + i;
 			}
 			File.WriteAllText(Path.Combine(trash, "info", name + ".trashinfo"), string.Format(
 				"[Trash Info]\nPath={0}\nDeletionDate={1:yyyy-MM-ddTHH:mm:ss}\n", Uri.EscapeUriString(path), DateTime.Now));
