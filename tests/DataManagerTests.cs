@@ -46,7 +46,7 @@ namespace Ixrodor.Tests
 
         void Until(params string[] entries) { Until(() => entries.All(Logged().Contains)); }
 
-        static Dictionary<string, string> Status(DataManager dm, SubsystemType type)
+        internal static Dictionary<string, string> Status(DataManager dm, SubsystemType type)
         {
             var dict = new Dictionary<string, string>();
             dm.ReportStatus(dict, type);

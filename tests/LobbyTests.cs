@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading;
 using Ixrodor.Lobby;
@@ -70,10 +69,7 @@ namespace Ixrodor.Tests
         // A DataManager over its own MemoryService (same domain and board name), listening when port > 0.
         static DataManager Peer(int port, Guid id)
         {
-            var manager = new DataManager(new MemoryService().AddBoard("news"));
-            manager.PreparePeer(id, port);
-            manager.StartPeering();
-            return manager;
+            return PeerTests.Peer("news", port, id);
         }
 
         // The query files by command: the asker's line, then one line per answer.
@@ -89,10 +85,7 @@ namespace Ixrodor.Tests
         [Fact]
         public void QueryIsAnsweredByThePeersHandlersAndDecrypted()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = LocalHttp.FreePort();
             var askedId = Guid.NewGuid();
             using (var asked = Peer(port, askedId))
             using (var scheduler = new DataScheduler(asked))
@@ -102,9 +95,8 @@ namespace Ixrodor.Tests
                 DataManager.RegisterGlobalQueryHandler("TEST/ECHO", (m, q, c, a) => "global");
                 DataManager.RegisterGlobalQueryHandler("TEST/GLOBAL", (m, q, c, a) => "global " + c);
                 asked.RegisterQueryHandler("test/echo", (m, q, c, a) => (m == asked) + " " + string.Join(",", a));
-                asker.RegisterNode(new IPEndPoint(IPAddress.Loopback, port), DateTime.Now);
-                asker.StartToCollaborate();
-                for (var i = 0; i < 250 && asker.PeerManager.GetSessions().Length == 0; i++) Thread.Sleep(20);
+                PeerTests.Connect(asker, port);
+                UtilityTests.Until(() => asker.PeerManager.GetSessions().Length > 0);
 
                 foreach (var c in new[] { "NO/SUCH", NetworkQueries.ScheduleDelay, "TEST/GLOBAL" }) asker.BroadcastQuery(c);
                 asker.BroadcastQuery("TEST/ECHO", "a", "b");

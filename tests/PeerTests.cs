@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -27,13 +26,11 @@ namespace Ixrodor.Tests
 
         static string StatusOf(DataManager manager, SubsystemType type, string key)
         {
-            var dict = new Dictionary<string, string>();
-            manager.ReportStatus(dict, type);
-            return dict[key];
+            return DataManagerTests.Status(manager, type)[key];
         }
 
         // A DataManager over its own MemoryService; it listens on port when port > 0.
-        static DataManager Peer(string boardName, int port, Guid id)
+        internal static DataManager Peer(string boardName, int port, Guid id)
         {
             var manager = new DataManager(new MemoryService().AddBoard(boardName));
             manager.PreparePeer(id, port);
@@ -41,7 +38,7 @@ namespace Ixrodor.Tests
             return manager;
         }
 
-        static void Connect(DataManager from, int port)
+        internal static void Connect(DataManager from, int port)
         {
             from.RegisterNode(new IPEndPoint(IPAddress.Loopback, port), DateTime.Now);
             from.StartToCollaborate();
