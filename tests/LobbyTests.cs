@@ -61,6 +61,7 @@ namespace Ixrodor.Tests
         public void NullWhenNoLobbyAnswers()
         {
             lobby.Stop();
+            Assert.Null(NetUtility.GetPulicKey());
             Assert.Null(NetUtility.GetGlobalAddress());
             Assert.Null(NetUtility.GetLatestApplicationVersion());
             Assert.Null(NetUtility.QueryOfficialServer("getip.php", true));

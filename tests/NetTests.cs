@@ -104,6 +104,10 @@ namespace Ixrodor.Tests
 				data = "ab";
 				Assert.Throws<InvalidDataException>(() => g.RetrieveData(0));
 				Assert.Equal("ab", Body(g.RetrieveData(0)));
+				data = "a";
+				Assert.Throws<InvalidDataException>(() => g.RetrieveData(0));
+				data = "abc";
+				Assert.Equal("abc", Body(g.RetrieveData(0)));
 			}
 		}
 

@@ -125,7 +125,7 @@ namespace Ixrodor.Tests
 			Assert.True(menu == null && error == svc.MenuError);
 			Assert.Null(svc.CreateArticleMenu(board.Desc));
 			board.CreateSnapshot((s, e) => { snapshot = s; error = e; });
-			Assert.True(snapshot == null && error == svc.MenuError);
+			Assert.True(snapshot == null && error == svc.MenuError && board.SnapshotCount == 0);
 			Assert.Null(board.QueryLatestSnapshot());
 			svc.AnswerOnThread = true;
 			Assert.Null(svc.CreateArticleMenu(board.Desc));
@@ -184,6 +184,7 @@ namespace Ixrodor.Tests
 			p.CreateSnapshot((s, e) => { snapshot = s; error = e; });
 			Assert.Empty(snapshot.BoardCollection);
 			Assert.Same(p.MenuError, error);
+			Assert.False(p.HasSnapshot);
 		}
 
 		[Fact]

@@ -22,9 +22,9 @@ namespace Ixrodor.Tests
 
 		class Res : DisposableImpl
 		{
-			public int Count;
+			public int Count, Delay;
 			public bool Fail;
-			protected override void DisposeImpl() { Count++; if (Fail) throw new Exception(); }
+			protected override void DisposeImpl() { Count++; Thread.Sleep(Delay); if (Fail) throw new Exception(); }
 		}
 
 		static string J<T>(IEnumerable<T> items) { return string.Join(" ", items); }
@@ -96,11 +96,15 @@ namespace Ixrodor.Tests
 				Assert.Equal(new[] { mid }, c.ToArray());
 				Assert.Equal(1, old.Count);
 			}
-			using (var c = new CacheList<string>(TimeSpan.FromMilliseconds(500), "t"))
+			using (var c = new CacheList<Res>(TimeSpan.FromMilliseconds(500), "t"))
 			{
-				c.Add("x");
+				c.Add(old);
 				Thread.Sleep(100);
 				Assert.Equal(1, c.Count);
+				Assert.True(Until(() => c.Count == 0));
+				c.Add(new Res { Delay = 100 });
+				c.Clear(); // the cleaner, woken by Add, waits for Clear and must find the list empty
+				c.Add(old);
 				Assert.True(Until(() => c.Count == 0));
 			}
 			using (var c = new CacheList<string>(3, "t"))
@@ -129,7 +133,7 @@ namespace Ixrodor.Tests
 				Assert.Equal(i, Base32.FromBase32HexString(char.ToLower(A[i]) + "0")[0]);
 			}
 			Assert.Equal(new byte[] { 0xFF }, Base32.FromBase32HexString("vV=="));
-			foreach (var bad in new[] { ":0", "@0", "W0", "`0", "w0" })
+			foreach (var bad in new[] { "/0", ":0", "@0", "W0", "`0", "w0" })
 				Assert.Throws<FormatException>(() => Base32.FromBase32HexString(bad));
 		}
 

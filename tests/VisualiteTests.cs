@@ -33,6 +33,7 @@ namespace Ixrodor.Tests
 			var b = Blocks(64, 40, 20, (g, grid) => g.DrawImage(grid, (ImageAttributes)null));
 			Is(Block(2, 1), b, 36, 18);
 			Is(Block(0, 0), b, 1, 1);
+			Assert.Equal(0, b.GetPixel(44, 10).A + b.GetPixel(10, 24).A);
 		}
 
 		[Fact]
@@ -49,10 +50,10 @@ namespace Ixrodor.Tests
 			Is(Block(0, 0), b, 18, 17);
 			Is(Block(1, 1), b, 36, 34);
 			Assert.Equal(0, b.GetPixel(4, 2).A);
-			b = Blocks(32, 32, 32, (g, grid) => g.DrawImage(grid, new Rectangle(40, 8, 16, 16), new Rectangle(0, 0, 32, 32)));
-			Is(Block(0, 0), b, 44, 12);
-			Is(Block(1, 1), b, 52, 20);
-			Assert.Equal(0, b.GetPixel(38, 6).A);
+			b = Blocks(32, 32, 32, (g, grid) => g.DrawImage(grid, new Rectangle(40, 8, 8, 16), new Rectangle(16, 0, 16, 32)));
+			Is(Block(1, 0), b, 44, 12);
+			Is(Block(1, 1), b, 44, 20);
+			Assert.Equal(0, b.GetPixel(50, 12).A + b.GetPixel(38, 6).A);
 		}
 
 		[Fact]
@@ -182,7 +183,7 @@ namespace Ixrodor.Tests
 		[Fact]
 		public void MovesToTheParentsCentreAndSizes()
 		{
-			V p = new V("p", 0, 0, 100, 50), c = new V("c", 5, 6, 30, 10);
+			V p = new V("p", 100, 50, 100, 50), c = new V("c", 5, 6, 30, 10);
 			p.AddChild(0, c);
 			c.MoveToCenterMiddle(true, false);
 			Assert.Equal(new Point(35, 6), c.Location);

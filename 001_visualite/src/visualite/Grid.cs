@@ -130,8 +130,10 @@ namespace Ixrodor.Visualite
 				for(int ix = 0; ix < self.CellCountX; ix++)
 				{
 					Image cell = (Image)self.Cells[iy * self.CellCountX + ix].NativeObject;
-					Rectangle dst = new Rectangle(ix * self.CellWidth, iy * self.CellHeight, self.CellWidth, self.CellHeight);
-					g.DrawImage(cell, dst, 0, 0, self.CellWidth, self.CellHeight, GraphicsUnit.Pixel, ia);
+					int w = Math.Min(self.CellWidth, self.Width - ix * self.CellWidth);
+					int h = Math.Min(self.CellHeight, self.Height - iy * self.CellHeight);
+					Rectangle dst = new Rectangle(ix * self.CellWidth, iy * self.CellHeight, w, h);
+					g.DrawImage(cell, dst, 0, 0, w, h, GraphicsUnit.Pixel, ia);
 				}
 			}
 		}
@@ -139,8 +141,10 @@ namespace Ixrodor.Visualite
 		public static void DrawImage(this Graphics g, GridBitmap self, Rectangle dst, int srcX, int srcY, int srcW, int srcH, GraphicsUnit unit, System.Drawing.Imaging.ImageAttributes ia)
 		{
 			System.Drawing.Drawing2D.GraphicsState state = g.Save();
+			g.IntersectClip(dst);
 			g.TranslateTransform(dst.X, dst.Y);
 			g.ScaleTransform((float)dst.Width / srcW, (float)dst.Height / srcH);
+			g.TranslateTransform(-srcX, -srcY);
 
 			g.DrawImage(self, ia);
 			g.Restore(state);

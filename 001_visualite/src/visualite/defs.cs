@@ -289,8 +289,8 @@ namespace Ixrodor.Visualite
 		public void MoveToCenterMiddle(bool horizontal, bool vertical)
 		{
 			int dx = 0, dy = 0;
-			if(horizontal) dx = this.parent.Center - this.Center;
-			if(vertical) dy = this.parent.Middle - this.Middle;
+			if(horizontal) dx = this.parent.Width/2 - this.Center;
+			if(vertical) dy = this.parent.Height/2 - this.Middle;
 			this.MoveBy(dx, dy);
 		}
 

@@ -69,6 +69,7 @@ namespace Ixrodor
                                     else
                                     {
                                         ReadSize = 0;
+                                        response.Close();
                                         handler(null, new InvalidDataException("コンテンツが縮小しました"), state);
                                         return;
                                     }

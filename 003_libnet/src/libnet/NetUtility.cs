@@ -192,6 +192,8 @@ namespace Ixrodor
         public static string GetPulicKey()
         {
             var content = ReadOfficialServer("public.key", false);
+            if (content == null)
+                return null;
             return Encoding.UTF8.GetString(content, 0, content.Length);
         }
 

@@ -23,7 +23,8 @@ namespace Ixrodor
 		public void CreateSnapshot(SnapshotHandler<T> handler)
 		{
 			this.CreateSnapshotImpl((result, ex) => {
-				this.snapshots.AddSnapshot(result);
+				if (ex == null)
+					this.snapshots.AddSnapshot(result);
 				handler.Invoke(result, ex);
 			});
 		}

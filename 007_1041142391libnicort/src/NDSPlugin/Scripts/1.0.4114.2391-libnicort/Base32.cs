@@ -30,7 +30,7 @@ namespace Ixrodor
 
 		private static int FromBase32HexChar(char ch)
 		{
-			if (ch <= '9')
+			if ('0' <= ch && ch <= '9')
 				return ch - '0';
 			else if ('A' <= ch && ch <= 'V')
 				return (ch - 'A') + 10;

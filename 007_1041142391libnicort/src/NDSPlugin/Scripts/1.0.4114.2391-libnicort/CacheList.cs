@@ -151,6 +151,8 @@ namespace Ixrodor
 					IDisposable disp;
 					lock (this)
 					{
+						if (list.Count <= minsize)
+							break;
 						var now = Chronos.UtcNow;
 						var node = list.Last; // 最後部
 						if (node.Value.Time + duration > now)
