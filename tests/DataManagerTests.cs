@@ -156,6 +156,22 @@ namespace Ixrodor.Tests
         }
 
         [Fact]
+        public void DroppedArticle_IsReadOnceMoreBeforeItIsExited()
+        {
+            svc.ReadInterval = TimeSpan.FromSeconds(30);
+            using (var dm = Fetch(m => m.PrepareFetchForArticle(A), A))
+            {
+                Until("R a 1");
+                board.CreateSnapshot();
+                svc.AddComment(A, "last");
+                svc.RemoveArticle(board, A);
+                board.CreateSnapshot();
+                Assert.True(dm.ChannelManager.Retrieve(new[] { A }));
+                Assert.Equal(new[] { "+a", "R a 1", "R a 2", "-a" }, Logged());
+            }
+        }
+
+        [Fact]
         public void Retrieve_ReadsAtOnce_FalseWhenNotMonitored()
         {
             svc.ReadInterval = TimeSpan.FromSeconds(30);

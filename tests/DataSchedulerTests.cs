@@ -81,6 +81,25 @@ namespace Ixrodor.Tests
         }
 
         [Fact]
+        public void LocalTimesAheadOfUtc_AreHeldOnlyForTheDelay()
+        {
+            var tz = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                svc.AddComment(A, "local");
+                sched.SetIntervalModeToConstant(TimeSpan.FromMilliseconds(100));
+                Assert.Equal(new[] { "local" }, Bodies(Run(1)));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", tz);
+                TimeZoneInfo.ClearCachedData();
+            }
+        }
+
+        [Fact]
         public void OnEnqueue_MayDropAMessage()
         {
             var now = DateTime.UtcNow;

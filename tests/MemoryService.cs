@@ -53,7 +53,7 @@ namespace Ixrodor.Tests
             {
                 var list = Comments[key];
                 var time = serverTime ?? DateTime.UtcNow + ServerClockOffset;
-                var data = new[] { author, "sage", time.ToString("o") };
+                var data = new[] { author, "sage", time.ToLocalTime().ToString("o") }; // the date line in local time
                 var lines = new[] { body };
                 var comment = new Comment(list.Count + 1, time, lines, data, CheckCommentType(list.Count + 1, lines, data));
                 list.Add(comment);

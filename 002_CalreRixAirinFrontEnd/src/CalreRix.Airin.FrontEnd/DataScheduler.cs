@@ -147,7 +147,7 @@ namespace Ixrodor {
                     return;
                 }
 
-                var item = new QueuedItem(message, localValue);
+                var item = new QueuedItem(message, localValue.ToUniversalTime());
 
                 this.queue.Add(item);
                 this.signalReceive.Set();

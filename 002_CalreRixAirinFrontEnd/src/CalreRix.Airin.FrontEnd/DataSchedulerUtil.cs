@@ -139,6 +139,8 @@ namespace Ixrodor {
 
             var now = Chronos.UtcNow;
 
+            var switched = false;
+
             lock (this) {
                 if (delay.TotalSeconds > this.currentdelay.TotalSeconds * 2) {
                     return false;
@@ -147,12 +149,13 @@ namespace Ixrodor {
                 if (this.ReadyToSwitch(now, worstInterval)) {
                     this.SwitchSample(now, delay);
                     this.UpdateInterval();
+                    switched = true;
                 }
 
                 this.delaylist.Add(delay.TotalSeconds);
             }
 
-            return true;
+            return switched;
         }
 
         private bool ReadyToSwitch(DateTime now, TimeSpan worstInterval) {

@@ -212,6 +212,7 @@ namespace Ixrodor
 
                                         ivString = Convert.ToBase64String(algo.IV);
                                         keyString = Convert.ToBase64String(rsa.Encrypt(algo.Key, true));
+                                        rsa.Dispose();
 
                                         using (var ms = new MemoryStream())
                                         {
@@ -277,7 +278,7 @@ namespace Ixrodor
 
                             lock (this)
                             {
-                                using (var tw = File.AppendText(Path.Combine("Queries", qid + ".txt")))
+                                using (var tw = File.AppendText(Path.Combine("Queries", Path.GetFileName(qid) + ".txt")))
                                 {
                                     tw.Write("{0}\t{1}\t{2}\t{3}\t{4}\t", recvTime, session.RemoteEndPoint, session.PeerId, session.ProgramVersion, dtf);
                                     tw.WriteLine(ansText);

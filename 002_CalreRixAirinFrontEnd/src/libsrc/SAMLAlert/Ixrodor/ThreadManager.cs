@@ -157,7 +157,7 @@ namespace Ixrodor.Providers
         {
             lock (watch)
             {
-                if (!watch.Reader.Disposed && !watch.Article.IsTerminated)
+                if (!watch.Reader.Disposed)
                 {
                     try
                     {

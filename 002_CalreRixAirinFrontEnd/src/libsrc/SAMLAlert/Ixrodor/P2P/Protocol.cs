@@ -22,6 +22,7 @@ namespace Ixrodor.Providers.P2P
     {
         public const int Version = 1;
         public const int VersionToQuery = 1;
+        const int MaxLength = 1 << 20;
 
         // A frame: the count of its strings, then each one's UTF-8 length (-1 for null) and bytes; integers in network order.
         internal static void WriteFrame(Stream stream, string[] items)
@@ -39,16 +40,18 @@ namespace Ixrodor.Providers.P2P
             }
         }
 
-        // null at the end of the stream, where ReadIntAsNetworkOrder gives 0
+        // null at the end of the stream, where ReadIntAsNetworkOrder gives 0; a count or length past MaxLength is refused
         internal static string[] ReadFrame(Stream stream)
         {
             var count = stream.ReadIntAsNetworkOrder();
             if (count <= 0) return (null);
+            if (count > MaxLength) throw new InvalidDataException();
 
             var items = new string[count];
             for (var i = 0; i < count; i++)
             {
                 var length = stream.ReadIntAsNetworkOrder();
+                if (length > MaxLength) throw new InvalidDataException();
                 if (length >= 0) items[i] = Encoding.UTF8.GetString(stream.ReadBytes(length));
             }
             return (items);
