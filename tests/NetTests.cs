@@ -156,10 +156,17 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void QueryUrl_NullOnFailure()
+		public void QueryUrl_FailureGivesNullOrTheError()
 		{
 			using (var http = new LocalHttp((q, r) => { r.StatusCode = 404; return null; }))
+			using (var done = new ManualResetEvent(false))
+			{
 				Assert.Null(NetUtility.QueryUrl(http.Url));
+				Exception error = null;
+				NetUtility.QueryUrl(http.Url, (r, c, e, s) => { error = e; done.Set(); });
+				Assert.True(done.WaitOne(5000));
+				Assert.IsType<WebException>(error);
+			}
 			Assert.Null(NetUtility.QueryUrl("http://127.0.0.1:" + LocalHttp.FreePort() + "/"));
 		}
 

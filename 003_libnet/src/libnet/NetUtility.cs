@@ -94,6 +94,10 @@ namespace Ixrodor
                             handler(response, contents, null, state);
                         }
                     }
+                    catch (WebException e)
+                    {
+                        handler(null, null, e, state);
+                    }
                     catch (Exception e)
                     {
                         Console.WriteLine(e);
