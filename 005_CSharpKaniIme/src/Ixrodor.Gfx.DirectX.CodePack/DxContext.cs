@@ -123,7 +123,7 @@ namespace Ixrodor.Gfx.DirectX.CodePack
         {
             var brush = (Microsoft.WindowsAPICodePack.DirectX.Direct2D1.Brush)
                                 pen.NativeObject;
-            target.DrawRectangle(rectangle.AsRectF(), brush, 1.0f);
+            target.DrawRectangle(rectangle.AsRectF(), brush, pen.Width);
         }
 
 

@@ -80,6 +80,7 @@ namespace Ixrodor.Gfx.DirectX.CodePack
                              pData.Offset(dstoffs),
                              image.Width * 4);
             }
+            buflock.Dispose();
 
             return canvas;
         }

@@ -39,7 +39,7 @@ namespace Ixrodor.Gfx.Gdi
                                                     FontWeight weight,
                                                     float size)
         {
-            var style = weight == FontWeight.Normal
+            var style = weight < FontWeight.SemiBold
                             ? FontStyle.Regular : FontStyle.Bold;
             var font = new Font(familyName, size, style, GraphicsUnit.Point);
 

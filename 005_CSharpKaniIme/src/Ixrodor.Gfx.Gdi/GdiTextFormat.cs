@@ -54,7 +54,7 @@ namespace Ixrodor.Gfx.Gdi
                 g.SmoothingMode     = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
                 g.PixelOffsetMode   = System.Drawing.Drawing2D.PixelOffsetMode.Default;
 
-                return g.MeasureString(text, font);
+                return g.MeasureString(text, font, new SizeF(maxWidth, maxHeight));
             }
         }
     }

@@ -28,6 +28,7 @@ namespace Ixrodor.Gfx.Gdi
         {
             Gdi32.DeleteDC(dcMemory);
             User32.ReleaseDC(IntPtr.Zero, dcScreen);
+            ia.Dispose();
         }
 
         public override IntPtr GetDC()

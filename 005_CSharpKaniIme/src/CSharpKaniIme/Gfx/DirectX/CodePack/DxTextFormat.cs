@@ -44,7 +44,7 @@ namespace Ixrodor.Gfx.DirectX.CodePack
                     case LineSpacingMethod.Default:
                         return format.FontSize;
                     case LineSpacingMethod.Uniform:
-                        return format.FontSize * format.LineSpacing.Height;
+                        return format.LineSpacing.Height;
                     default:
                         throw new NotSupportedException();
                 }
@@ -56,9 +56,11 @@ namespace Ixrodor.Gfx.DirectX.CodePack
         }
         public override SizeF MeasureText(string text, float maxWidth, float maxHeight)
         {
-            var layout = factory.CreateTextLayout(text, format, maxWidth, maxHeight);
-            var met = layout.Metrics;
-            return new SizeF(met.Width, met.Height);
+            using (var layout = factory.CreateTextLayout(text, format, maxWidth, maxHeight))
+            {
+                var met = layout.Metrics;
+                return new SizeF(met.Width, met.Height);
+            }
         }
     }
 }
