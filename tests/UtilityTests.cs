@@ -170,6 +170,8 @@ namespace Ixrodor.Tests
 			Assert.True(V40FORGInstalled && IsCompatibleForV40CORG);
 			Reg("v3.5", "SP", 2);
 			Reg(@"v4\Full", "Install", 0);
+			Reg(@"v4\Client", "Version", "4.0.30319"); // three parts, as the v4 installer writes it
+			Assert.True(V40CORGInstalled);
 			Reg(@"v4\Client", "Install", 1, "Version", "4.5.50709");
 			Assert.True(IsCompatibleForV35SP1 && IsCompatibleForV40CORG);
 			Assert.False(V35SP1Installed || IsCompatibleForV40FORG);

@@ -230,7 +230,7 @@ namespace Ixrodor
 				{
 					return false;
 				}
-				dict[value] = list.AddFirst(node.Value);
+				dict[value] = list.AddFirst(new CacheEntry(value, Chronos.UtcNow));
 				list.Remove(node);
 				return true;
 			}
@@ -374,7 +374,10 @@ namespace Ixrodor
 		/// <returns></returns>
 		public DateTime GetLastUpdatedTime(T value)
 		{
-			return dict[value].Value.Time;
+			lock (this)
+			{
+				return dict[value].Value.Time;
+			}
 		}
 
 		/// <summary>
@@ -384,9 +387,10 @@ namespace Ixrodor
 		/// <returns></returns>
 		public T[] ToArray(int limit)
 		{
-			T[] array = new T[Math.Max(0, Math.Min(limit, list.Count))];
+			T[] array;
 			lock (this)
 			{
+				array = new T[Math.Max(0, Math.Min(limit, list.Count))];
 				int index = 0;
 				var node = list.First;
 				while (node != null && index < array.Length && limit-- > 0)

@@ -17,7 +17,7 @@ namespace Ixrodor
 
 		static bool IsInstalled(String keyName)
 		{
-			return (Registry.GetValue(keyName, "Install", "0").ToString() == "1");
+			return (Convert.ToString(Registry.GetValue(keyName, "Install", "0")) == "1");
 		}
 
 		static Version GetVersion(String keyName)
@@ -32,7 +32,7 @@ namespace Ixrodor
 
 		static int GetServicePackLevel(String keyName)
 		{
-			return int.Parse(Registry.GetValue(keyName, "SP", 0).ToString());
+			return int.Parse((Registry.GetValue(keyName, "SP", 0) ?? 0).ToString());
 		}
 
 		#region v3.5
@@ -117,7 +117,7 @@ namespace Ixrodor
 		/// </summary>
 		public static bool V40FORGInstalled
 		{
-			get { return V40FVersion == new Version("4.0.30319.0"); }
+			get { return V40FVersion == new Version("4.0.30319.0") || V40FVersion == new Version("4.0.30319"); }
 		}
 
 		/// <summary>
@@ -125,7 +125,7 @@ namespace Ixrodor
 		/// </summary>
 		public static bool V40CORGInstalled
 		{
-			get { return V40CVersion == new Version("4.0.30319.0"); }
+			get { return V40CVersion == new Version("4.0.30319.0") || V40CVersion == new Version("4.0.30319"); }
 		}
 
 		/// <summary>

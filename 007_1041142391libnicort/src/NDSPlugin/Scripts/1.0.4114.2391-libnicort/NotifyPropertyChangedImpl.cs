@@ -24,8 +24,9 @@ namespace Ixrodor
 		/// </summary>
 		/// <param name="name">プロパティ名</param>
 		protected void FirePropertyChanged(string name) {
-			if (_propertyChanged != null) {
-				_propertyChanged(this, new PropertyChangedEventArgs(name));
+			var handler = _propertyChanged;
+			if (handler != null) {
+				handler(this, new PropertyChangedEventArgs(name));
 			}
 		}
 	}

@@ -33,7 +33,7 @@ namespace Ixrodor
 		/// <returns></returns>
 		public static TimeSpan Abs(this TimeSpan time)
 		{
-			return TimeSpan.FromSeconds(Math.Abs(time.TotalSeconds));
+			return time.Duration();
 		}
 	}
 }
