@@ -205,7 +205,7 @@ namespace Ixrodor.Tests
 		[Fact]
 		public void NgFiles_ListedImagesGiveTheirComment()
 		{
-			File.WriteAllLines(Path.Combine(temp, "NGFiles.txt"), new[] { B32("one") + "グロ画像", "short",
+			File.WriteAllLines(Path.Combine(temp, "NGFiles.txt"), new[] { B32("one") + "グロ画像", "short", B32("one") + "グロ画像",
 				"Z" + B32("three").Substring(1) + "bad char", B32("two") + "*marked" }, Encoding.GetEncoding("Shift_JIS"));
 			var cwd = Environment.CurrentDirectory;
 			Environment.CurrentDirectory = temp;

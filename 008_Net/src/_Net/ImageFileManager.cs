@@ -168,6 +168,7 @@ namespace Ixrodor
                 case ".gif":
                 case ".tif":
                 case ".emf":
+                case ".wmf":
                     return true;
                 default:
                     return false;
@@ -239,14 +240,21 @@ namespace Ixrodor
             var dirs = arg.Directories;
             for (int i = 0; i < dirs.Length; i++)
             {
-                if (arg.DeleteCompletely)
-                    Directory.Delete(dirs[i], true);
-                else
-                    FileSystem.DeleteDirectory(
-                        dirs[i], 
-                        UIOption.AllDialogs,
-                        RecycleOption.SendToRecycleBin, 
-                        UICancelOption.DoNothing);
+                try
+                {
+                    if (arg.DeleteCompletely)
+                        Directory.Delete(dirs[i], true);
+                    else
+                        FileSystem.DeleteDirectory(
+                            dirs[i], 
+                            UIOption.AllDialogs,
+                            RecycleOption.SendToRecycleBin, 
+                            UICancelOption.DoNothing);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex);
+                }
 
                 bw.ReportProgress(100 * (i + 1) / dirs.Length);
             }

@@ -70,12 +70,12 @@ namespace Ixrodor
                 using (var sr = new StreamReader(path, Encoding.GetEncoding("shift_jis")))
                 {
                     string line;
-                    while (!string.IsNullOrEmpty(line = sr.ReadLine()))
+                    while ((line = sr.ReadLine()) != null)
                     {
                         try
                         {
                             var rec = NgFileRecord.ParseLine(line);
-                            records.Add(rec.Signature, rec);
+                            records[rec.Signature] = rec;
                         }
                         catch (FormatException) { }
                     }
