@@ -39,8 +39,11 @@ namespace Ixrodor.Tests
 		[Fact]
 		public void GridBiggerThanItsBufferDrawsEveryBlock()
 		{
-			var b = Blocks(32, 64, 48, (g, grid) => g.DrawImage(grid, (ImageAttributes)null));
-			for (int x = 0; x < 4; x++) for (int y = 0; y < 3; y++) Is(Block(x, y), b, x * 16 + 8, y * 16 + 8);
+			foreach (var buf in new[] { 32, 40 }) // 40: not a multiple of the cell size
+			{
+				var b = Blocks(buf, 64, 48, (g, grid) => g.DrawImage(grid, (ImageAttributes)null));
+				for (int x = 0; x < 4; x++) for (int y = 0; y < 3; y++) Is(Block(x, y), b, x * 16 + 8, y * 16 + 8);
+			}
 		}
 
 		[Fact]

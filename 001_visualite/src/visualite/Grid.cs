@@ -61,10 +61,10 @@ namespace Ixrodor.Visualite
 			Canvas bitmap = this.Cache.GetBufferBitmap(this.Width, this.Height);
 			lock(bitmap)
 			{
-				int bufferUnitCountX = GridBitmap.CalcCount(bitmap.Width, this.CellWidth);
-				int bufferUnitCountY = GridBitmap.CalcCount(bitmap.Height, this.CellHeight);
-				int bufferUnitWidth = GridBitmap.AlignSize(bitmap.Width, this.CellWidth);
-				int bufferUnitHeight = GridBitmap.AlignSize(bitmap.Height, this.CellHeight);
+				int bufferUnitCountX = Math.Max(1, bitmap.Width / this.CellWidth);
+				int bufferUnitCountY = Math.Max(1, bitmap.Height / this.CellHeight);
+				int bufferUnitWidth = bufferUnitCountX * this.CellWidth;
+				int bufferUnitHeight = bufferUnitCountY * this.CellHeight;
 				
 				for(int ry = this.Height, iy = 0; ry > 0; iy++, ry -= bufferUnitHeight)
 				{
@@ -89,8 +89,8 @@ namespace Ixrodor.Visualite
 		{
 			int ixcount = this.CellCountX;
 			int iycount = this.CellCountY;
-			int ixmax = Math.Min(ixcount - ix0, GridBitmap.CalcCount(bitmap.Width, this.CellWidth));
-			int iymax = Math.Min(iycount - iy0, GridBitmap.CalcCount(bitmap.Height, this.CellHeight));
+			int ixmax = Math.Min(ixcount - ix0, Math.Max(1, bitmap.Width / this.CellWidth));
+			int iymax = Math.Min(iycount - iy0, Math.Max(1, bitmap.Height / this.CellHeight));
 
 			Size cellsize = new Size(this.CellWidth, this.CellHeight);
 			Rectangle clipping = new Rectangle(Point.Empty, cellsize);
