@@ -123,12 +123,12 @@ namespace Ixrodor.Tests
 			Exception error = null;
 			svc.CreateArticleMenu(board.Desc, (m, e) => { menu = m; error = e; });
 			Assert.True(menu == null && error == svc.MenuError);
-			Assert.Null(svc.CreateArticleMenu(board.Desc));
+			Assert.Same(svc.MenuError, Assert.Throws<WebException>(() => svc.CreateArticleMenu(board.Desc)));
 			board.CreateSnapshot((s, e) => { snapshot = s; error = e; });
 			Assert.True(snapshot == null && error == svc.MenuError && board.SnapshotCount == 0);
 			Assert.Null(board.QueryLatestSnapshot());
 			svc.AnswerOnThread = true;
-			Assert.Null(svc.CreateArticleMenu(board.Desc));
+			Assert.Same(svc.MenuError, Assert.Throws<WebException>(() => svc.CreateArticleMenu(board.Desc)));
 		}
 
 		[Fact]

@@ -124,6 +124,9 @@ namespace Ixrodor
 				});
 				signal.WaitOne();
 			}
+			if (err != null) {
+				throw err;
+			}
 			return menu;
 		}
 

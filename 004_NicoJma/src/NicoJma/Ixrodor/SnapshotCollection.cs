@@ -21,7 +21,7 @@ namespace Ixrodor
 		public T Latest { get { return latest; } }
 		public T this[int index]
 		{ get {
-			if (index < 0) throw new ArgumentOutOfRangeException();
+			if (index < 0 || index >= list.Count) throw new ArgumentOutOfRangeException();
 			lock (list) {
 				var node = list.First;
 				while (index-- > 0)
