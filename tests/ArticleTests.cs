@@ -34,7 +34,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J14_ReaderRegistersTheServicesComments()
+		public void ReaderRegistersTheServicesComments()
 		{
 			svc.AddComment(article.Key, "one");
 			svc.AddComment(article.Key, "two");
@@ -46,7 +46,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J14_RegisterTellsNewDifferentAndLastNumber()
+		public void RegisterTellsNewDifferentAndLastNumber()
 		{
 			var seen = new List<string>();
 			article.OnNewCommentArrived += (a, c) => seen.Add("new" + c.Number);
@@ -61,7 +61,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J14_EndOfArticleOverflowsAndTerminatesOnce()
+		public void EndOfArticleOverflowsAndTerminatesOnce()
 		{
 			var seen = new List<string>();
 			article.OnOverflowed += a => seen.Add("overflow");
@@ -84,7 +84,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J14_KeepsTheSmallestServerToClientOffset()
+		public void KeepsTheSmallestServerToClientOffset()
 		{
 			var updates = 0;
 			article.OnUpdatedTimeIntervalFromServerToClient += a => updates++;
@@ -104,7 +104,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J14_TimedOutReadBecomesTimeoutException()
+		public void TimedOutReadBecomesTimeoutException()
 		{
 			var reader = article.CreateReader();
 			var timeout = new WebException("slow", WebExceptionStatus.Timeout);
@@ -115,7 +115,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J15_FirstUpdateBringsEveryArticle()
+		public void FirstUpdateBringsEveryArticle()
 		{
 			var ranking = new ArticleRanking();
 			Assert.Equal(2, ranking.Update(Infos(0, "ab")));
@@ -124,7 +124,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J15_UpdateSortsKnownArticlesByTheirMove()
+		public void UpdateSortsKnownArticlesByTheirMove()
 		{
 			var ranking = new ArticleRanking();
 			ranking.Update(Infos(0, "abcd"));
@@ -137,7 +137,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J16_KeysFromUrlsAndPartsAreEqualInvalidIsNone()
+		public void KeysFromUrlsAndPartsAreEqualInvalidIsNone()
 		{
 			var b = BoardKey.Parse("http://bbs.test/b/");
 			Assert.True(b == new BoardKey(svc, "b") && b.Equals(board.Key) && b.Name == "b");
@@ -153,7 +153,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J16_DescsAndInfos()
+		public void DescsAndInfos()
 		{
 			Assert.Equal("http://h/x/", ArticleDesc.ParseWebEntityUrl("http://h/x").ToString());
 			Assert.Equal("http://h/x/", BoardDesc.ParseWebEntityUrl("http://h/x/").ToString());
@@ -170,7 +170,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J16_CommentsAndContentsEquality()
+		public void CommentsAndContentsEquality()
 		{
 			var w = CommentType.Written;
 			var c = Make(1, "x", w | CommentType.WebServer);
@@ -185,7 +185,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J16_RangeIsInclusiveAndTypeFlagsAreRead()
+		public void RangeIsInclusiveAndTypeFlagsAreRead()
 		{
 			var range = new CommentRange { StartNumber = 2, LastNumber = 4 };
 			Assert.Equal(new[] { false, true, true, false }, new[] { 1, 2, 4, 5 }.Select(range.Contains));

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Ixrodor.Tests
 {
-    // J19: DataManager fetching through ThreadManager, from the MemoryService plug-in.
+    // DataManager fetching through ThreadManager, from the MemoryService plug-in.
     public class DataManagerTests
     {
         readonly MemoryService svc = new MemoryService { ReadInterval = TimeSpan.FromMilliseconds(150) };

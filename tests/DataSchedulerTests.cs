@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Ixrodor.Tests
 {
-    // J20: DataScheduler hands the comments DataManager fetches to OnSchedule, after the current delay.
+    // DataScheduler hands the comments DataManager fetches to OnSchedule, after the current delay.
     public class DataSchedulerTests : IDisposable
     {
         readonly MemoryService svc = new MemoryService { ReadInterval = TimeSpan.FromMilliseconds(150) };

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Ixrodor.Tests
 {
-    // J8 lobby calls and J22 queries, against the lobby stand-in (stubs/lobby) reached through the proxy setting.
+    // Lobby calls and queries, against the lobby stand-in (stubs/lobby) reached through the proxy setting.
     public class LobbyTests : IDisposable
     {
         readonly IWebProxy savedProxy = WebRequest.DefaultWebProxy;

@@ -26,22 +26,22 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J11_LoadFactoriesFeedsTheStaticLookups()
+		public void LoadFactoriesFeedsTheStaticLookups()
 		{
 			Service.LoadFactories();
 			Assert.Contains(Provider.Providers, p => p is MemoryProvider);
 			var found = (MemoryService)Service.Services.First(s => s.GetType() == typeof(MemoryService));
-			found.DomainName = "j11.test";
+			found.DomainName = "factories.test";
 			BoardDesc? bd;
 			ArticleDesc? ad;
-			Assert.Same(found, Service.ParseUrl("http://j11.test/b/7", out bd, out ad));
+			Assert.Same(found, Service.ParseUrl("http://factories.test/b/7", out bd, out ad));
 			Assert.Equal("7", ad.Value.Key.Name);
 			Assert.Same(found.AddBoard("b"), Service.SearchBoard(bd.Value.Key));
 			Assert.Same(found.GetArticle(ad.Value), Service.SearchArticle(ad.Value.Key));
 		}
 
 		[Fact]
-		public void J11_UnknownOrMalformedUrlsAndKeysFindNothing()
+		public void UnknownOrMalformedUrlsAndKeysFindNothing()
 		{
 			Service.LoadFactories();
 			BoardDesc? bd;
@@ -56,7 +56,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J12_MenuAndSnapshotListTheBoardsArticles()
+		public void MenuAndSnapshotListTheBoardsArticles()
 		{
 			var a = svc.AddArticle(board, "1", "t");
 			Assert.Equal(new[] { a }, svc.CreateArticleMenu(board.Desc));
@@ -64,7 +64,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J12_BothFormsWaitForAnAnswerFromAnotherThread()
+		public void BothFormsWaitForAnAnswerFromAnotherThread()
 		{
 			svc.AnswerOnThread = true;
 			svc.ServerClockOffset = TimeSpan.FromHours(1);
@@ -78,7 +78,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J12_EventsFollowArticlesThatComeAndGo()
+		public void EventsFollowArticlesThatComeAndGo()
 		{
 			var seen = new List<string>();
 			Func<ArticleInfo[], string> names = l => string.Join(",", l.Select(i => i.Key.Name));
@@ -99,7 +99,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J12_TenNewestSnapshotsKeptQueryReusesLatest()
+		public void TenNewestSnapshotsKeptQueryReusesLatest()
 		{
 			var made = new List<BoardSnapshot>();
 			var updates = 0;
@@ -115,7 +115,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J12_ServiceErrorReachesTheHandler()
+		public void ServiceErrorReachesTheHandler()
 		{
 			svc.MenuError = new WebException("down");
 			ArticleMenu menu = null;
@@ -132,7 +132,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J13_OneSnapshotRatesFromTheCreationDate()
+		public void OneSnapshotRatesFromTheCreationDate()
 		{
 			Assert.Null(board.GetCpmForEachArticles());
 			var created = DateTime.UtcNow.AddMinutes(-10);
@@ -147,7 +147,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J13_SnapshotsRateFromTheFirstSightOfEachCount()
+		public void SnapshotsRateFromTheFirstSightOfEachCount()
 		{
 			var a = svc.AddArticle(board, "1", "a", 10, DateTime.UtcNow.AddMinutes(-1));
 			svc.AddArticle(board, "2", "b", 4, DateTime.UtcNow.AddMinutes(-1));
@@ -162,7 +162,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J17_ProviderListsItsBoards()
+		public void ProviderListsItsBoards()
 		{
 			var p = new MemoryProvider();
 			var info = new BoardInfo(svc, board.Desc, "Board", "g");
@@ -173,7 +173,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J17_ProviderErrorIsThrownOrHandedOn()
+		public void ProviderErrorIsThrownOrHandedOn()
 		{
 			var p = new MemoryProvider { MenuError = new WebException("down") };
 			Assert.Same(p.MenuError, Assert.Throws<WebException>(() => p.CreateBoardMenu()));
@@ -188,7 +188,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J18_PostMessageReachesTheService()
+		public void PostMessageReachesTheService()
 		{
 			var a = svc.AddArticle(board, "1", "t");
 			var session = svc.CreatePostingSession(a, "me", "sage", new[] { "hi" });
@@ -197,7 +197,7 @@ namespace Ixrodor.Tests
 		}
 
 		[Fact]
-		public void J18_OnlyTimeoutAndWebErrorsGiveNull()
+		public void OnlyTimeoutAndWebErrorsGiveNull()
 		{
 			var session = svc.CreatePostingSession(svc.AddArticle(board, "1", "t"), "me", "", new[] { "hi" });
 			Func<string> post = () => session.PostMessage(null, TimeSpan.FromSeconds(5), null);
