@@ -52,8 +52,7 @@ namespace Ixrodor
                         switch (response.StatusCode)
                         {
                             case HttpStatusCode.OK:
-                                var new_etag = getStrongETag(response.Headers[HttpResponseHeader.ETag]);
-                                etag = new_etag;
+                                etag = getStrongETag(response.Headers[HttpResponseHeader.ETag]);
                                 if (ReadSize > 0)
                                 {
                                     if (response.ContentLength > ReadSize)

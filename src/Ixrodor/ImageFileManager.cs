@@ -25,12 +25,12 @@ namespace Ixrodor
         private static readonly IDictionary<char, char> InvalidPathChars;
         static ImageFileManager()
         {
-            var ds = new[]{ Path.VolumeSeparatorChar, Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
-            var is1 = Path.GetInvalidPathChars();
-            var is2 = Path.GetInvalidFileNameChars();
+            var separators = new[]{ Path.VolumeSeparatorChar, Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
+            var invalidPath = Path.GetInvalidPathChars();
+            var invalidFileName = Path.GetInvalidFileNameChars();
 
-            var cs = ds.Concat(is1).Concat(is2).Distinct();
-            InvalidPathChars = cs.ToDictionary(ch => ch);
+            var chars = separators.Concat(invalidPath).Concat(invalidFileName).Distinct();
+            InvalidPathChars = chars.ToDictionary(ch => ch);
         }
 
         // 格納場所の日付を4.5時間前にずらす
@@ -211,12 +211,11 @@ namespace Ixrodor
             if (daysToHoldSavedImages < 0)
                 return new string[0];
 
-            var dirMan = Chronos.Now.AddDays(-daysToHoldSavedImages);
-            var dirs = (
+            var threshold = Chronos.Now.AddDays(-daysToHoldSavedImages);
+            return (
                 from dir in EnumContainers()
-                where GetDateOfContainer(dir) < dirMan
+                where GetDateOfContainer(dir) < threshold
                 select dir).ToArray();
-            return dirs;
         }
 
         public static void DeleteExpiredDirectories(string[] dirs, bool deleteCompletely)

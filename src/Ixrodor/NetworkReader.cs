@@ -29,8 +29,7 @@ namespace Ixrodor
 
         public override string ReadLine()
         {
-            var line = base.ReadLine();
-            return line;
+            return base.ReadLine();
         }
     }
 }
