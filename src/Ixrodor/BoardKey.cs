@@ -36,8 +36,8 @@ namespace Ixrodor
 		{
 			if (!(obj is BoardKey))
 				return false;
-			var bai = (BoardKey)obj;
-			return this.PermanentUrl == bai.PermanentUrl;
+			var other = (BoardKey)obj;
+			return this.PermanentUrl == other.PermanentUrl;
 		}
 		public override int GetHashCode()
 		{

@@ -112,7 +112,7 @@ namespace Ixrodor
 		}
 
 		/// <summary>
-		/// 廃棄処理（Boemh　GCのため、スレッドの動作を確保する。
+		/// 廃棄処理（Boehm　GCのため、スレッドの動作を確保する。
 		/// </summary>
 		protected override void DisposeImpl()
 		{

@@ -192,16 +192,16 @@ namespace Ixrodor
 
                                 try
                                 {
-                                    var dtf = Chronos.Now.ToString(QueryDateTimeFormat);
+                                    var sentTime = Chronos.Now.ToString(QueryDateTimeFormat);
                                     var ans = handler(this, qid, cmd, args.Skip(2).ToArray());
 
                                     var bytes = Encoding.UTF8.GetBytes(ans);
 
-                                    var usePacket = NetUtility.GetPulicKey();
-                                    if (usePacket == null) return;
+                                    var publicKey = NetUtility.GetPulicKey();
+                                    if (publicKey == null) return;
 
                                     RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
-                                    rsa.FromXmlString(usePacket);
+                                    rsa.FromXmlString(publicKey);
 
                                     string algoName, ivString, keyString, encTextString;
                                     algoName = "Rijndael";
@@ -218,17 +218,17 @@ namespace Ixrodor
                                         {
                                             using (var transform = algo.CreateEncryptor())
                                             {
-                                                using (var se = new CryptoStream(ms, transform, CryptoStreamMode.Write))
+                                                using (var cryptoStream = new CryptoStream(ms, transform, CryptoStreamMode.Write))
                                                 {
-                                                    se.Write(bytes, 0, bytes.Length);
-                                                    se.FlushFinalBlock();
+                                                    cryptoStream.Write(bytes, 0, bytes.Length);
+                                                    cryptoStream.FlushFinalBlock();
                                                 }
                                             }
                                             encTextString = Convert.ToBase64String(ms.ToArray());
                                         }
                                     }
 
-                                    session.SendAsync("ANSWER", qid, dtf, bytes.Length.ToString(), algoName, ivString, keyString, encTextString);
+                                    session.SendAsync("ANSWER", qid, sentTime, bytes.Length.ToString(), algoName, ivString, keyString, encTextString);
                                 }
                                 catch (Exception e)
                                 {
@@ -243,35 +243,35 @@ namespace Ixrodor
                 case "ANSWER":
                     {
                         var qid = args[0];
-                        var dtf = args[1];
+                        var sentTime = args[1];
                         var byteLength = int.Parse(args[2]);
                         var algoName = args[3];
 
                         var ivBytes = Convert.FromBase64String(args[4]);
-                        var kyBytes = Convert.FromBase64String(args[5]);
-                        var exBytes = Convert.FromBase64String(args[6]);
+                        var keyBytes = Convert.FromBase64String(args[5]);
+                        var encryptedBytes = Convert.FromBase64String(args[6]);
 
                         var recvTime = Chronos.Now.ToString(QueryDateTimeFormat);
                         try
                         {
-                            var bytes = System.IO.File.ReadAllText("private.key");
+                            var privateKey = System.IO.File.ReadAllText("private.key");
                             RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
-                            rsa.FromXmlString(bytes);
+                            rsa.FromXmlString(privateKey);
                             
-                            var uoKey = rsa.Decrypt(kyBytes, true);
+                            var key = rsa.Decrypt(keyBytes, true);
 
                             string ansText;
                             using (var algo = SymmetricAlgorithm.Create(algoName))
                             {
                                 using (var ms = new MemoryStream())
                                 {
-                                    ms.WriteBytes(exBytes);
+                                    ms.WriteBytes(encryptedBytes);
                                     ms.Position = 0;
 
-                                    using (var desfm = algo.CreateDecryptor(uoKey, ivBytes))
-                                    using (var dss = new CryptoStream(ms, desfm, CryptoStreamMode.Read))
+                                    using (var transform = algo.CreateDecryptor(key, ivBytes))
+                                    using (var cryptoStream = new CryptoStream(ms, transform, CryptoStreamMode.Read))
                                     {
-                                        ansText = Encoding.UTF8.GetString(dss.ReadBytes(byteLength));
+                                        ansText = Encoding.UTF8.GetString(cryptoStream.ReadBytes(byteLength));
                                     }
                                 }
                             }
@@ -280,7 +280,7 @@ namespace Ixrodor
                             {
                                 using (var tw = File.AppendText(Path.Combine("Queries", Path.GetFileName(qid) + ".txt")))
                                 {
-                                    tw.Write("{0}\t{1}\t{2}\t{3}\t{4}\t", recvTime, session.RemoteEndPoint, session.PeerId, session.ProgramVersion, dtf);
+                                    tw.Write("{0}\t{1}\t{2}\t{3}\t{4}\t", recvTime, session.RemoteEndPoint, session.PeerId, session.ProgramVersion, sentTime);
                                     tw.WriteLine(ansText);
                                 }
                             }

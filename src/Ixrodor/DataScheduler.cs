@@ -73,7 +73,7 @@ namespace Ixrodor {
             }
         }
 
-        private void FireUpdateDelayPerp() {
+        private void FireUpdateDelayPrep() {
             if (null != this.OnUpdateDelayPrep) {
                 this.OnUpdateDelayPrep(this, this.CurrentDelay);
             }
@@ -192,16 +192,16 @@ namespace Ixrodor {
                 }
 
                 while (queueCopy.Count > 0) {
-                    var queue = queueCopy[0];
+                    var item = queueCopy[0];
 
-                    if (queue.Time + this.CurrentDelay > Chronos.UtcNow) {
+                    if (item.Time + this.CurrentDelay > Chronos.UtcNow) {
                         break;
                     }
 
                     queueCopy.RemoveAt(0);
 
                     if (null != this.OnSchedule) {
-                        this.OnSchedule(queue.Message);
+                        this.OnSchedule(item.Message);
                     }
                 }
 

@@ -171,17 +171,17 @@ namespace Ixrodor {
         }
 
         private void SwitchSample(DateTime now, TimeSpan delay) {
-            var haha = this.delaylist.ToArray();
+            var delays = this.delaylist.ToArray();
 
-            Array.Sort(haha);
+            Array.Sort(delays);
 
             // 0.0-100.0
-            var pt = 80;
+            var percentile = 80;
             // 1.0-100.0
-            var pa = 1 + (haha.Length * pt) / 100;
+            var sampleCount = 1 + (delays.Length * percentile) / 100;
 
-            var delta = haha.Take(pa).Average() * 2;
-            delta /= pt / 100.0;
+            var delta = delays.Take(sampleCount).Average() * 2;
+            delta /= percentile / 100.0;
 
             Array.Copy(
                 this.maxdelaylog, 0, this.maxdelaylog, 1, this.maxdelaylog.Length - 1);

@@ -74,7 +74,7 @@ namespace Ixrodor
                 public object Owner;
                 public object UserInfo;
                 public bool CancelPending;
-                public DownloadPreprocessHandler PreprocessHander;
+                public DownloadPreprocessHandler PreprocessHandler;
                 public DownloadCompleteHandler PostprocessHandler;
             }
 
@@ -91,7 +91,7 @@ namespace Ixrodor
                     Url = url,
                     Owner = owner,
                     UserInfo = userInfo,
-                    PreprocessHander = preprocessHandler,
+                    PreprocessHandler = preprocessHandler,
                     PostprocessHandler = postprocessHandler,
                 };
                 lock (this)
@@ -161,7 +161,7 @@ namespace Ixrodor
 
                 try
                 {
-                    if (!arg.PreprocessHander(arg.Url, arg.UserInfo, serverDown))
+                    if (!arg.PreprocessHandler(arg.Url, arg.UserInfo, serverDown))
                     {
                         Thread.Sleep(30);
                         return;

@@ -22,12 +22,12 @@ namespace Ixrodor
 
 		static Version GetVersion(String keyName)
 		{
-			var className = Registry.GetValue(keyName, "Version", null) as string;
-			if (className == null)
+			var version = Registry.GetValue(keyName, "Version", null) as string;
+			if (version == null)
 			{
 				return null;
 			}
-			return new Version(className);
+			return new Version(version);
 		}
 
 		static int GetServicePackLevel(String keyName)

@@ -123,9 +123,9 @@ namespace Ixrodor
 
         public override bool Equals(object obj)
         {
-            var rec = (NgFileSignature)obj;
+            var other = (NgFileSignature)obj;
 
-            return Utility.AreEqual(this.Hash, rec.Hash);
+            return Utility.AreEqual(this.Hash, other.Hash);
         }
 
         public override int GetHashCode()
