@@ -6,8 +6,7 @@ namespace Ixrodor.Gfx
         public DeviceToolkit(Device device)
         {
             var familyName = "ＭＳ Ｐゴシック";
-            var fontWeight = FontWeight.Normal;
-            this.MessageFont = device.CreateTextFormat(familyName, fontWeight, 16.0f);
+            this.MessageFont = device.CreateTextFormat(familyName, FontWeight.Normal, 16.0f);
         }
         protected override void DisposeImpl()
         {

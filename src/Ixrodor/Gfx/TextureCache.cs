@@ -11,11 +11,11 @@ namespace Ixrodor.Gfx
 			public readonly int Width;
 			public readonly int Height;
 
-			public CacheEntry(Texture surface)
+			public CacheEntry(Texture texture)
 			{
-				this.Texture = surface;
-				this.Width = surface.Width;
-				this.Height = surface.Height;
+				this.Texture = texture;
+				this.Width = texture.Width;
+				this.Height = texture.Height;
 			}
 
 			public void Dispose()

@@ -93,16 +93,16 @@ namespace Ixrodor.Visualite
 			int iymax = Math.Min(iycount - iy0, Math.Max(1, bitmap.Height / this.CellHeight));
 
 			Size cellsize = new Size(this.CellWidth, this.CellHeight);
-			Rectangle clipping = new Rectangle(Point.Empty, cellsize);
+			Rectangle cellBounds = new Rectangle(Point.Empty, cellsize);
 
 			for(int iy = iy0; iy < iy0 + iymax; iy++)
 			{
 				for(int ix = ix0; ix < ix0 +ixmax; ix++)
 				{
-					Rectangle cellDest = new Rectangle();
-					cellDest.X = (ix - ix0) * this.CellWidth;
-					cellDest.Y = (iy - iy0) * this.CellHeight;
-					cellDest.Size = cellsize;
+					Rectangle cellSource = new Rectangle();
+					cellSource.X = (ix - ix0) * this.CellWidth;
+					cellSource.Y = (iy - iy0) * this.CellHeight;
+					cellSource.Size = cellsize;
 
 					Canvas cell = this.Cells[iy * ixcount + ix];
 					using(Surface cellsurface = cell.CreateSurface())
@@ -111,7 +111,7 @@ namespace Ixrodor.Visualite
 						using(Context g = cellsurface.BeginDraw())
 						{
 							g.Clear();
-							g.DrawTexture(tex, cellDest, clipping, 1.0f);
+							g.DrawTexture(tex, cellSource, cellBounds, 1.0f);
 						}
 					}
 				}

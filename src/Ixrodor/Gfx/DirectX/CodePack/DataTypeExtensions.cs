@@ -32,8 +32,8 @@ namespace Ixrodor.Gfx.DirectX.CodePack
 
         public static RectF AsRectF(this RectangleF rc)
         {
-            return new RectF((float)rc.X, (float)rc.Y,
-                             (float)rc.Right, (float)rc.Bottom);
+            return new RectF(rc.X, rc.Y,
+                             rc.Right, rc.Bottom);
         }
     }
 }

@@ -90,9 +90,9 @@ namespace Ixrodor.Gfx.DirectX.CodePack
                                                     FontWeight weight,
                                                     float sizeInPoints)
         {
-            float poseSize = (sizeInPoints / 72.0f) * 96.0f;
+            float sizeInDips = (sizeInPoints / 72.0f) * 96.0f;
             var format = dwfactory.CreateTextFormat(familyName,
-                                                    poseSize,
+                                                    sizeInDips,
                                                     (Microsoft.WindowsAPICodePack.DirectX.DirectWrite.FontWeight)weight,
                                                     Microsoft.WindowsAPICodePack.DirectX.DirectWrite.FontStyle.Normal,
                                                     FontStretch.Normal);
