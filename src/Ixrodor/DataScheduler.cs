@@ -155,7 +155,7 @@ namespace Ixrodor {
         }
 
         public void SetIntervalModeToDynamic() {
-            this.interval = new OptimalIntervalImpl1();
+            this.interval = new DynamicInterval();
             this.ManualDelay = false;
             this.signalReceive.Set();
         }
@@ -164,7 +164,7 @@ namespace Ixrodor {
             if (interval.TotalMinutes < 0) {
                 throw new ArgumentOutOfRangeException();
             }
-            this.interval = new OptimalIntervalImpl3(interval);
+            this.interval = new ConstantInterval(interval);
             this.ManualDelay = true;
             this.signalReceive.Set();
         }

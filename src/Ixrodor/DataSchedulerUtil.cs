@@ -22,10 +22,10 @@ namespace Ixrodor {
         }
     }
 
-    internal class OptimalIntervalImpl3 : OptimalInterval {
+    internal class ConstantInterval : OptimalInterval {
         private readonly TimeSpan interval;
 
-        public OptimalIntervalImpl3(TimeSpan interval) {
+        public ConstantInterval(TimeSpan interval) {
             this.interval = interval;
         }
 
@@ -38,7 +38,7 @@ namespace Ixrodor {
         }
     }
 
-    internal class OptimalIntervalImpl2 : OptimalInterval {
+    internal class MaxDelayInterval : OptimalInterval {
         /// <summary>
         /// 二つ以上であるべき</summary>
         private const int LOG_LENGTH = 3;
@@ -53,7 +53,7 @@ namespace Ixrodor {
 
         private TimeSpan currentdelay = TimeSpan.Zero;
 
-        public OptimalIntervalImpl2() {
+        public MaxDelayInterval() {
         }
 
         public override TimeSpan Current {
@@ -99,7 +99,7 @@ namespace Ixrodor {
         }
     }
 
-    internal class OptimalIntervalImpl1 : OptimalInterval {
+    internal class DynamicInterval : OptimalInterval {
         private static readonly TimeSpan MaxDelay = TimeSpan.FromSeconds(20);
         private static readonly TimeSpan MinDelay = TimeSpan.FromSeconds(1);
         private static readonly TimeSpan SamplingTime = TimeSpan.FromSeconds(20);
@@ -112,7 +112,7 @@ namespace Ixrodor {
 
         private readonly double[] maxdelaylog = new double[4];
 
-        public OptimalIntervalImpl1() {
+        public DynamicInterval() {
             this.maxdelaylog[0] = 8;
         }
 
