@@ -39,7 +39,7 @@ namespace Ixrodor
         int perf_received_2ch, perf_received_p2p;
         int perf_queued;
         readonly CacheList<CommentCache> cache = new CacheList<CommentCache>(TimeSpan.FromMinutes(10), "DataManager:cache");
-        readonly CacheList<CommentCache> cache2 = new CacheList<CommentCache>(TimeSpan.FromMinutes(5), "DataManager:cache2", new LooseComparer());
+        readonly CacheList<CommentCache> looseCache = new CacheList<CommentCache>(TimeSpan.FromMinutes(5), "DataManager:cache2", new LooseComparer());
         class LooseComparer : IEqualityComparer<CommentCache>
         {
             public bool Equals(CommentCache x, CommentCache y) { return x.ArticleKey == y.ArticleKey && Utility.AreEqual(x.Comment.Body, y.Comment.Body) && Utility.AreEqual(x.Comment.Data, y.Comment.Data); }
@@ -60,7 +60,7 @@ namespace Ixrodor
             Utility.DisposeIfNotNull(provider);
             Utility.DisposeIfNotNull(p2pnet);
 
-            cache2.Dispose();
+            looseCache.Dispose();
             cache.Dispose();
 
             if (onDestroyed != null) onDestroyed.Invoke();
@@ -353,7 +353,7 @@ namespace Ixrodor
                 }
             }
 
-            var countable = cache2.Add(cacheItem);
+            var countable = looseCache.Add(cacheItem);
             if (!countable) return;
 
             Interlocked.Increment(ref perf_queued);
