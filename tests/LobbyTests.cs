@@ -74,12 +74,13 @@ namespace Ixrodor.Tests
         }
 
         // The query files by command: the asker's line, then one line per answer.
+        // Read sharing writes: Mono refuses an answer's append while a file is open without FileShare.Write.
         static Dictionary<string, string[]> Queries()
         {
             return Directory.GetFiles("Queries").Select(f =>
             {
-                try { return File.ReadAllLines(f); }
-                catch (IOException) { return new string[0]; }
+                using (var reader = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    return reader.ReadToEnd().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
             }).Where(l => l.Length > 0).ToDictionary(l => l[0].Split('\t')[3]);
         }
 
