@@ -21,6 +21,11 @@ namespace Ixrodor.Visualite
 		{
 			return CalcCount(total, alignment)*alignment;
 		}
+		// the whole cells that a buffer holds, at least one
+		private static int CalcWholeCount(int total, int divider)
+		{
+			return Math.Max(1, total/divider);
+		}
 
 		public GridBitmap(int width, int height, Canvas[] cells, GridBitmapCache cache)
 		{
@@ -61,8 +66,8 @@ namespace Ixrodor.Visualite
 			Canvas bitmap = this.Cache.GetBufferBitmap(this.Width, this.Height);
 			lock(bitmap)
 			{
-				int bufferUnitCountX = Math.Max(1, bitmap.Width / this.CellWidth);
-				int bufferUnitCountY = Math.Max(1, bitmap.Height / this.CellHeight);
+				int bufferUnitCountX = CalcWholeCount(bitmap.Width, this.CellWidth);
+				int bufferUnitCountY = CalcWholeCount(bitmap.Height, this.CellHeight);
 				int bufferUnitWidth = bufferUnitCountX * this.CellWidth;
 				int bufferUnitHeight = bufferUnitCountY * this.CellHeight;
 				
@@ -89,8 +94,8 @@ namespace Ixrodor.Visualite
 		{
 			int ixcount = this.CellCountX;
 			int iycount = this.CellCountY;
-			int ixmax = Math.Min(ixcount - ix0, Math.Max(1, bitmap.Width / this.CellWidth));
-			int iymax = Math.Min(iycount - iy0, Math.Max(1, bitmap.Height / this.CellHeight));
+			int ixmax = Math.Min(ixcount - ix0, CalcWholeCount(bitmap.Width, this.CellWidth));
+			int iymax = Math.Min(iycount - iy0, CalcWholeCount(bitmap.Height, this.CellHeight));
 
 			Size cellsize = new Size(this.CellWidth, this.CellHeight);
 			Rectangle cellBounds = new Rectangle(Point.Empty, cellsize);
