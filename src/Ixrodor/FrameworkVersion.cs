@@ -112,12 +112,18 @@ namespace Ixrodor
 			get { return FrameworkVersion.GetVersion(V40CKEY); }
 		}
 
+		// the original v4, whose key may hold its version in three parts or four
+		static bool IsOriginalV40(Version version)
+		{
+			return version == new Version("4.0.30319.0") || version == new Version("4.0.30319");
+		}
+
 		/// <summary>
 		/// FW v4 は Origianl か
 		/// </summary>
 		public static bool V40FORGInstalled
 		{
-			get { return V40FVersion == new Version("4.0.30319.0") || V40FVersion == new Version("4.0.30319"); }
+			get { return IsOriginalV40(V40FVersion); }
 		}
 
 		/// <summary>
@@ -125,7 +131,7 @@ namespace Ixrodor
 		/// </summary>
 		public static bool V40CORGInstalled
 		{
-			get { return V40CVersion == new Version("4.0.30319.0") || V40CVersion == new Version("4.0.30319"); }
+			get { return IsOriginalV40(V40CVersion); }
 		}
 
 		/// <summary>
